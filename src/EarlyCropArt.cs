@@ -396,7 +396,7 @@ internal static class EarlyCropArt
                 }
                 else for (int trellis = 0; trellis < 4; trellis++)
                 {
-                    var forward = Radial(trellis * 92f), root = forward * .07f;
+                    Vector3 forward = Radial(trellis * 92f), root = forward * .07f;
                     // The ternary binds looser than the addition, so only mature vines vary their
                     // height, by 0.031 per trellis.
                     float height = young ? .25f : .64f + .031f * trellis;
@@ -520,7 +520,7 @@ internal static class EarlyCropArt
         }
         for (int i = 0; i < 5; i++)
         {
-            var a = Ring(i), b = Ring(i + 1);
+            Vector3 a = Ring(i), b = Ring(i + 1);
             var low0 = start + a * radius; var low1 = start + b * radius;
             // The top ring is 37% of the base radius.
             var high0 = top + a * radius * .37f; var high1 = top + b * radius * .37f;

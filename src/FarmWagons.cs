@@ -689,7 +689,7 @@ namespace Solrenia.AlriRio
                 case FarmImplement.Sower:
                     FarmCrops.SowingResult sowed = FarmCrops.SowRow(
                         inventory, driver, center, heading, lanes);
-                    if (sowed != FarmCrops.SowingResult.Sown)
+                    if (sowed != FarmCrops.SowingResult.Planted)
                         Notice(driver,
                             sowed == FarmCrops.SowingResult.EmptyHopper
                                 ? "Add field seeds or replantable crops to the hopper."

@@ -95,6 +95,8 @@ internal static class RoadTerrain {
         }
     }
 
+    internal static void PlayFeedback(Vector3 point, bool paving) => Effects[paving ? 1 : 0]?.Create(point, Quaternion.identity);
+
     /// <summary>
     /// Returns an empty list when the centre is not open to this player. A map counts only if a dry
     /// run finds at least one vertex to repaint, so untouched maps get no compiler created.

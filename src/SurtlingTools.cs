@@ -127,6 +127,7 @@ internal static class SurtlingTools
         if (hauler == null && cart != null
             && HaulerCost.All(cost => __instance.GetItemPrefab(cost.Prefab) != null))
             hauler = BuildHauler(__instance, cart, pieces);
+        if (hauler != null && !pieces.Contains(hauler)) pieces.Add(hauler);
         GameObject backpack = SurtlingBackpack.Register(__instance, scene, host);
         ItemRegistration.Refresh(__instance);
         GameObject[] physicalAssets = [.. Tools.Select(tool => tool.Prefab), hauler, backpack];

@@ -1,0 +1,3 @@
+namespace Solrenia.AlriRio;
+
+internal enum FarmImplement { Plow, Sower, Combine, StoneRake, DirtRoad, StoneRoad }
