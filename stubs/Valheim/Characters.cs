@@ -195,7 +195,19 @@ public class Humanoid : Character
         ZDO zdo = m_nview.GetZDO();
         zdo.Set(ZDOVars.s_rightItem, Hash(m_rightItem));
         zdo.Set(ZDOVars.s_leftItem, Hash(m_leftItem));
+        m_rightVisual = ShowHeld(m_rightVisual, m_rightItem);
+        m_leftVisual = ShowHeld(m_leftVisual, m_leftItem);
         static int Hash(ItemData item) => item?.m_dropPrefab == null ? 0 : item.m_dropPrefab.name.GetStableHashCode();
+    }
+
+    // The hands show a copy of the held item prefab's "attach" child.
+    public GameObject m_rightVisual, m_leftVisual;
+
+    public GameObject ShowHeld(GameObject shown, ItemData item)
+    {
+        if (shown != null) Destroy(shown);
+        Transform model = item?.m_dropPrefab == null ? null : item.m_dropPrefab.transform.Find("attach");
+        return model == null ? null : Instantiate(model.gameObject, transform);
     }
 }
 
