@@ -13,19 +13,13 @@ public class CropTests
     const string Crop = "solrenia_crop_";
     static readonly int PatchFlag = "gunnr_wild_crop_patch".GetStableHashCode();
 
-    static Vector3 Ground(float x, float z)
-    {
-        World.Game.zoneSystem.GetGroundHeight(new Vector3(x, 0f, z), out float y);
-        return new Vector3(x, y, z);
-    }
-
     // The forage pattern of EarlyCrops.RegisterLocalSeedPatch.
     static int Pattern(Vector3 p) => Mathf.RoundToInt(p.x * 7.13f) ^ Mathf.RoundToInt(p.z * 21.39f);
 
     static Vector3 Spot(float x, float z, Func<int, bool> ok, float dx = 1f, float dz = 0f)
     {
         for (; ; x += dx, z += dz)
-            if (ok(Pattern(Ground(x, z)))) return Ground(x, z);
+            if (ok(Pattern(World.Ground(x, z)))) return World.Ground(x, z);
     }
 
     static Vector3 Attempt(Vector3 center, int attempt) =>
@@ -152,7 +146,7 @@ public class CropTests
     [Fact]
     public void C3_SownSeedlingGrowsIntoTheFieldHarvest()
     {
-        Vector3 field = Ground(-40f, -70f), wildAt = Ground(-30f, -70f);
+        Vector3 field = World.Ground(-40f, -70f), wildAt = World.Ground(-30f, -70f);
         Cultivate(field);
         try
         {
@@ -174,7 +168,7 @@ public class CropTests
     [Fact]
     public void C3_SeedlingsGrowOnlyInTheirBiomesOnCultivatedGround()
     {
-        Vector3 forest = Ground(10f, -62f), meadow = Ground(-20f, -62f), wild = Ground(-25f, -62f);
+        Vector3 forest = World.Ground(10f, -62f), meadow = World.Ground(-20f, -62f), wild = World.Ground(-25f, -62f);
         Cultivate(forest);
         Cultivate(meadow);
         try
@@ -195,7 +189,7 @@ public class CropTests
     [Fact]
     public void C4_StonePotCountsNoExtensions()
     {
-        Vector3 potAt = Ground(-70f, -58f), cauldronAt = Ground(-64f, -58f);
+        Vector3 potAt = World.Ground(-70f, -58f), cauldronAt = World.Ground(-64f, -58f);
         try
         {
             CraftingStation pot = World.Place("solrenia_stone_pot", potAt).GetComponent<CraftingStation>();
@@ -244,7 +238,7 @@ public class CropTests
     public void C5_OnlyTheLocalPlayersFoodsWithTimeLeftCount()
     {
         Player player = World.Player;
-        Player other = UnityEngine.Object.Instantiate(World.Prefab("Player"), Ground(-80f, -90f), Quaternion.identity).GetComponent<Player>();
+        Player other = UnityEngine.Object.Instantiate(World.Prefab("Player"), World.Ground(-80f, -90f), Quaternion.identity).GetComponent<Player>();
         player.m_foods.Clear();
         try
         {

@@ -11,19 +11,13 @@ public class FarmWagonTests
 
     public FarmWagonTests() => _ = World.Game;
 
-    static Vector3 Ground(float x, float z)
-    {
-        Heightmap.GetHeight(new Vector3(x, 0f, z), out float y);
-        return new Vector3(x, y, z);
-    }
-
     /// <summary>Places a wagon with the player 2.6 m ahead of it and hitches it as the player does.</summary>
     static Vagon Hitch(string prefab, float x, float z)
     {
         InventoryGui.instance.Hide();
         P.m_messages.Clear();
-        P.transform.position = P.m_lastPosition = Ground(x, z + 2.6f);
-        Vagon wagon = World.Place(prefab, Ground(x, z)).GetComponent<Vagon>();
+        P.transform.position = P.m_lastPosition = World.Ground(x, z + 2.6f);
+        Vagon wagon = World.Place(prefab, World.Ground(x, z)).GetComponent<Vagon>();
         wagon.Interact(P, false, false);
         return wagon;
     }
@@ -77,7 +71,7 @@ public class FarmWagonTests
     [Fact]
     public void D1_HitchingShowsKeysTogglesTheImplementAndBlocksWeapons()
     {
-        Vagon plow = World.Place("solrenia_flint_plow", Ground(-80f, -16f)).GetComponent<Vagon>();
+        Vagon plow = World.Place("solrenia_flint_plow", World.Ground(-80f, -16f)).GetComponent<Vagon>();
         Assert.Equal(plow.m_baseMass, plow.GetComponent<Rigidbody>().mass);
         Assert.Contains("Tow wagon\nImplement raised", plow.GetHoverText());
         Done(plow);
@@ -124,7 +118,7 @@ public class FarmWagonTests
     public void D1_TowingIsRefusedInAnothersWardAndInANoBuildPlace()
     {
         var ward = new GameObject("guard_stone");
-        ward.transform.position = Ground(-60f, -16f);
+        ward.transform.position = World.Ground(-60f, -16f);
         ward.AddComponent<ZNetView>();
         ward.AddComponent<Piece>().SetCreator(777L, "Other");
         PrivateArea area = ward.AddComponent<PrivateArea>();
@@ -142,7 +136,7 @@ public class FarmWagonTests
         Done(wagon, ward.transform);
 
         var place = new GameObject("Runestone").AddComponent<Location>();
-        place.transform.position = Ground(-60f, -16f);
+        place.transform.position = World.Ground(-60f, -16f);
         wagon = Hitch("solrenia_bronze_plow", -60f, -16f);
         Assert.False(wagon.IsAttached(P));
         Assert.Empty(P.m_messages);
@@ -212,7 +206,7 @@ public class FarmWagonTests
         Assert.Equal("Add field seeds or replantable crops to the hopper.", Sow(-12.3f, null));
         Assert.Equal("The crops in the hopper cannot grow in this biome.", Sow(-12.3f, "solrenia_crop_peas_seed"));
         Assert.Equal("Tow the Seed Wagon over cultivated soil.", Sow(-5f, "solrenia_crop_oats_seed"));
-        GameObject rock = World.Place("Rock_7", Ground(-12.3f, -45f));
+        GameObject rock = World.Place("Rock_7", World.Ground(-12.3f, -45f));
         Assert.Equal("The seed rows are blocked. Use open soil with room between plants.", Sow(-12.3f, "solrenia_crop_oats_seed"));
         Done(rock.transform);
         Assert.Empty(Sown(-21f, 0f));
@@ -221,8 +215,8 @@ public class FarmWagonTests
     [Fact]
     public void D4_CombineHarvestsRipeFieldCropsInItsStripIntoItsCargo()
     {
-        Pickable[] crops = new[] { 18.2f, 20f, 21.8f, 23.5f }.Select(x => World.Place("solrenia_crop_oats_harvest", Ground(x, -36f)))
-            .Append(World.Place("solrenia_crop_oats_wild", Ground(20f, -38f))).Select(crop => crop.GetComponent<Pickable>()).ToArray();
+        Pickable[] crops = new[] { 18.2f, 20f, 21.8f, 23.5f }.Select(x => World.Place("solrenia_crop_oats_harvest", World.Ground(x, -36f)))
+            .Append(World.Place("solrenia_crop_oats_wild", World.Ground(20f, -38f))).Select(crop => crop.GetComponent<Pickable>()).ToArray();
         Vagon combine = Hitch("solrenia_flint_combine", 20f, -46f);
         Frames(2, true);
         Tow(16f);
@@ -231,14 +225,14 @@ public class FarmWagonTests
         Assert.Equal(6, Cargo(combine).CountItems("Oat Seeds"));
         Assert.All(crops.Take(3), crop => Assert.True(crop == null));
         Assert.All(crops.Skip(3), crop => Assert.False(crop.GetPicked()));
-        Assert.DoesNotContain(ItemDrop.s_instances, drop => Vector3.Distance(drop.transform.position, Ground(20f, -36f)) < 10f);
+        Assert.DoesNotContain(ItemDrop.s_instances, drop => Vector3.Distance(drop.transform.position, World.Ground(20f, -36f)) < 10f);
         Done(crops);
     }
 
     [Fact]
     public void D4_CombineWarnsWhenItsCargoIsFullAndLeavesTheCrop()
     {
-        Pickable crop = World.Place("solrenia_crop_oats_harvest", Ground(50f, -47.5f)).GetComponent<Pickable>();
+        Pickable crop = World.Place("solrenia_crop_oats_harvest", World.Ground(50f, -47.5f)).GetComponent<Pickable>();
         Vagon combine = Hitch("solrenia_flint_combine", 50f, -46f);
         Cargo(combine).AddItem(Item("Stone"), 16 * 50);
         Frames(2, true);
@@ -249,7 +243,7 @@ public class FarmWagonTests
 
     static bool Cultivate(Vagon wagon, float z, Vector3 heading)
     {
-        Vector3 center = Ground(70f, z);
+        Vector3 center = World.Ground(70f, z);
         var packet = new ZPackage();
         packet.Write(wagon.GetComponent<ZNetView>().GetZDO().m_uid);
         packet.Write(P.GetZDOID());
@@ -262,7 +256,7 @@ public class FarmWagonTests
     [Fact]
     public void D2_CompilerOwnerRefusesAWrongSenderAFarDriverARaisedPlowAndAnotherDesign()
     {
-        Vagon sower = World.Place("solrenia_flint_sower", Ground(58f, -44f)).GetComponent<Vagon>();
+        Vagon sower = World.Place("solrenia_flint_sower", World.Ground(58f, -44f)).GetComponent<Vagon>();
         sower.GetComponent<ZNetView>().GetZDO().Set("solrenia.alririo.farm.deployed", true);
         Vagon plow = Hitch("solrenia_bronze_plow", 70f, -44f);
         Assert.False(Cultivate(plow, -40f, Vector3.forward));
@@ -276,7 +270,7 @@ public class FarmWagonTests
         Assert.False(Cultivate(plow, -28.5f, Vector3.forward));
         Assert.True(Cultivate(plow, -32f, Vector3.forward));
 
-        Pickable crop = World.Place("solrenia_crop_oats_harvest", Ground(70f, -40f)).GetComponent<Pickable>();
+        Pickable crop = World.Place("solrenia_crop_oats_harvest", World.Ground(70f, -40f)).GetComponent<Pickable>();
         crop.GetComponent<ZNetView>().InvokeRPC("FA_CombineCrop", record.m_uid);
         Assert.False(crop.GetPicked());
         Done(plow, sower, crop);

@@ -41,7 +41,7 @@ public class FishingTests
     static FishingGear Gear(GameObject go) => go.GetComponentInChildren<FishingGear>();
     static ZDO Data(Component c) => c.GetComponent<ZNetView>().GetZDO();
     const string School = "gunnr.fishing.school.";
-    static void Shows(FishingGear gear, string text) => Assert.Contains(text, gear.GetHoverText());
+    static void Shows(FishingGear gear, string text) => Assert.Contains(text, ((Hoverable)gear).GetHoverText());
     static void Said(string message) => Assert.Equal(message, World.LastMessage);
     static void Go(GameObject to) => P.transform.position = to.transform.position;
     static Vector3 NetPoint(FishingGear net) => net.transform.position - net.transform.parent.right * 2.25f;

@@ -12,21 +12,15 @@ public class RoadWagonTests
 
     public RoadWagonTests() => _ = World.Game;
 
-    static Vector3 Ground(float x, float z)
-    {
-        Heightmap.GetHeight(new Vector3(x, 0f, z), out float y);
-        return new Vector3(x, y, z);
-    }
-
-    static GameObject Place(string name, float x, float z) => World.Place(name, Ground(x, z));
+    static GameObject Place(string name, float x, float z) => World.Place(name, World.Ground(x, z));
 
     /// <summary>Places a wagon facing +x with the player ahead of it and hitches it as the player does.</summary>
     static Vagon Hitch(string prefab, float x, float z)
     {
         InventoryGui.instance.Hide();
         foreach (Vagon old in Object.FindObjectsByType<Vagon>(FindObjectsSortMode.None)) if (old.IsAttached(P)) old.Detach();
-        P.transform.position = P.m_lastPosition = Ground(x + 2.6f, z);
-        Vagon wagon = World.Place(prefab, Ground(x, z), Quaternion.LookRotation(Vector3.right)).GetComponent<Vagon>();
+        P.transform.position = P.m_lastPosition = World.Ground(x + 2.6f, z);
+        Vagon wagon = World.Place(prefab, World.Ground(x, z), Quaternion.LookRotation(Vector3.right)).GetComponent<Vagon>();
         wagon.Interact(P, false, false);
         Assert.True(wagon.IsAttached(P));
         return wagon;
@@ -101,23 +95,23 @@ public class RoadWagonTests
         GameObject[] gathered = { Place("Stone", -80f, 5f), Place("Flint", -79f, 6.5f), Place("Pickable_Stone", -77f, 3.5f),
             Place("Pickable_Flint", -76f, 5f) };
         GameObject big = Place("Rock_7", -73f, 5f), mine = Place("Rock_destructible", -70f, 4f);
-        float[] before = Enumerable.Range(-82, 24).Select(x => Ground(x, 5f).y).ToArray();
+        float[] before = Enumerable.Range(-82, 24).Select(x => World.Ground(x, 5f).y).ToArray();
         Tow(4f);
         Assert.All(gathered, thing => Assert.True(thing == null));
         Assert.True(big && mine);
         Assert.Equal(2, cargo.CountItems("Flint"));
         Assert.Equal(stones + 2, cargo.CountItems("Stone"));
-        Assert.Equal(before, Enumerable.Range(-82, 24).Select(x => Ground(x, 5f).y));
+        Assert.Equal(before, Enumerable.Range(-82, 24).Select(x => World.Ground(x, 5f).y));
 
         Press(block: true);
         Assert.Equal("Grading on. Tow forward to level the strip.", World.LastMessage);
         // The run holds the ground height at its first stamp, 1.9 m behind the wagon.
-        float held = Ground(rake.transform.position.x - 1.9f, 5f).y, off = 0f, left = 0f;
+        float held = World.Ground(rake.transform.position.x - 1.9f, 5f).y, off = 0f, left = 0f;
         Tow(3f);
         for (int x = -68; x <= -59; x++)
         {
             off += Mathf.Abs(before[x + 82] - held);
-            left += Mathf.Abs(Ground(x, 5f).y - held);
+            left += Mathf.Abs(World.Ground(x, 5f).y - held);
         }
         Assert.True(left < off * 0.3f, $"{off} -> {left}");
         Done(rake, big, mine);
@@ -130,10 +124,10 @@ public class RoadWagonTests
         // A lump raised on the way, as the hoe raises ground.
         GameObject raise = new("raise");
         raise.SetActive(false);
-        raise.transform.position = Ground(-40f, -3f);
+        raise.transform.position = World.Ground(-40f, -3f);
         raise.AddComponent<TerrainOp>().m_settings = new TerrainOp.Settings { m_raise = true, m_raiseRadius = 0.5f, m_raiseDelta = 0.4f, m_paintCleared = false };
         raise.SetActive(true);
-        float lump = Ground(-40f, -3f).y;
+        float lump = World.Ground(-40f, -3f).y;
         GameObject[] cleared = { Place("Beech_small1", -37f, -3f), Place("FirTree_small", -35f, -2f), Place("Rock_4", -33f, -4f) };
         GameObject big = Place("Rock_7", -31f, -3f);
         Press();
@@ -141,7 +135,7 @@ public class RoadWagonTests
         for (int x = -49; x <= -31; x++)
             Assert.Equal(new[] { -4, -3, -2 }, Rows(x, -3, paint => paint.r > 0.96f));
         Assert.Empty(Rows(-28f, -3, paint => paint.r > 0.96f));
-        Assert.True(Ground(-40f, -3f).y < lump - 0.15f);
+        Assert.True(World.Ground(-40f, -3f).y < lump - 0.15f);
         Assert.All(cleared, thing => Assert.True(thing == null));
         Assert.True(big);
         Done(grader, big);
@@ -183,9 +177,9 @@ public class RoadWagonTests
             stroke.Write(wagon.m_nview.GetZDO().m_uid);
             stroke.Write(P.GetZDOID());
             stroke.Write(1);
-            stroke.Write(Ground(66f, 10f));
+            stroke.Write(World.Ground(66f, 10f));
             stroke.Write(Vector3.right);
-            Heightmap.FindHeightmap(Ground(66f, 10f)).GetAndCreateTerrainCompiler().m_nview.InvokeRPC(RoadTerrain.WorkRpc, stroke);
+            Heightmap.FindHeightmap(World.Ground(66f, 10f)).GetAndCreateTerrainCompiler().m_nview.InvokeRPC(RoadTerrain.WorkRpc, stroke);
             return Paint(66f, 10f).b > 0.96f;
         }
         Assert.False(Lift(rake));
@@ -214,7 +208,7 @@ public class RoadWagonTests
         Inventory hopper = paver.m_container.GetInventory();
         hopper.AddItem(Item("Stone"), 2);
         // Another peer owns this terrain: the strokes go to it and wait for its answers.
-        ZDO terrain = Heightmap.FindHeightmap(Ground(45f, -3f)).GetAndCreateTerrainCompiler().m_nview.GetZDO();
+        ZDO terrain = Heightmap.FindHeightmap(World.Ground(45f, -3f)).GetAndCreateTerrainCompiler().m_nview.GetZDO();
         terrain.SetOwner(2L);
         Press();
         Tow(1f);
@@ -240,7 +234,7 @@ public class RoadWagonTests
     public void RoadAndRakeStopAtAnothersWardAndANoBuildPlace()
     {
         GameObject ward = new("guard_stone");
-        ward.transform.position = Ground(-5f, 10f);
+        ward.transform.position = World.Ground(-5f, 10f);
         ward.AddComponent<ZNetView>();
         ward.AddComponent<Piece>().SetCreator(777L, "Other");
         ward.AddComponent<PrivateArea>().SetEnabled(true);
@@ -256,7 +250,7 @@ public class RoadWagonTests
 
         Location place = new GameObject("Runestone").AddComponent<Location>();
         place.m_exteriorRadius = 5f;
-        place.transform.position = Ground(62f, 10f);
+        place.transform.position = World.Ground(62f, 10f);
         GameObject kept = Place("Stone", 61f, 10f), taken = Place("Stone", 55f, 10f);
         Vagon rake = Hitch("solrenia_flint_stone_rake", 50f, 10f);
         Press();

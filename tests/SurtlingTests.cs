@@ -25,7 +25,6 @@ public class SurtlingTests : IDisposable
             if (drop && drop.transform.position.x >= 35f && drop.transform.position.z <= -60f) drop.m_nview.Destroy();
     }
 
-    static Vector3 Ground(float x, float z) => new(x, StockGame.GroundHeight(x, z), z);
 
     /// <summary>Empty-handed at (x, z) facing +x, with an empty inventory and no screen open.</summary>
     static void Stand(float x, float z)
@@ -34,14 +33,14 @@ public class SurtlingTests : IDisposable
         Bag.m_inventory.Clear();
         InventoryGui.instance.Hide();
         P.m_messages.Clear();
-        P.transform.position = Ground(x, z);
+        P.transform.position = World.Ground(x, z);
         P.transform.rotation = Quaternion.LookRotation(Vector3.right);
         FrameDriver.Step();
     }
 
     GameObject Place(string name, float x, float z, GameObject prefab = null)
     {
-        GameObject go = UnityEngine.Object.Instantiate(prefab ?? World.Prefab(name), Ground(x, z), Quaternion.identity);
+        GameObject go = UnityEngine.Object.Instantiate(prefab ?? World.Prefab(name), World.Ground(x, z), Quaternion.identity);
         placed.Add(go);
         return go;
     }
@@ -212,7 +211,7 @@ public class SurtlingTests : IDisposable
         Assert.Equal("4/5", State(loaded));
 
         Bag.RemoveItem(loaded);
-        ItemDrop dropped = ItemDrop.DropItem(loaded, 1, Ground(51f, -78f), Quaternion.identity);
+        ItemDrop dropped = ItemDrop.DropItem(loaded, 1, World.Ground(51f, -78f), Quaternion.identity);
         Assert.True(dropped.Interact(P, false, false));
         Item picked = Bag.GetItem(SurtlingBackpack.Id, -1, true);
         Assert.True(P.EquipItem(picked));

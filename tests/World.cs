@@ -12,8 +12,11 @@ namespace AlriRio.Tests;
 /// <summary>One stand-in game with the plug-in loaded as the example loads it, shared by all tests.</summary>
 internal static class World
 {
-    internal static readonly StockGame Game = Start();
+    internal static readonly StockGame Game;
     internal static Player Player;
+
+    // Any first use of World, a helper method included, builds the world first.
+    static World() => Game = Start();
 
     static StockGame Start()
     {
@@ -31,6 +34,13 @@ internal static class World
         Player = game.SpawnPlayer(new Vector3(-10f, 31f, 0f));
         FrameDriver.Step();
         return game;
+    }
+
+    /// <summary>The ground under (x, z), terrain edits included.</summary>
+    internal static Vector3 Ground(float x, float z)
+    {
+        Heightmap.GetHeight(new Vector3(x, 0f, z), out float y);
+        return new Vector3(x, y, z);
     }
 
     internal static GameObject Prefab(string name) => ZNetScene.instance.GetPrefab(name);

@@ -9,16 +9,8 @@ namespace BepInEx;
 [AttributeUsage(AttributeTargets.Class)]
 public sealed class BepInPlugin : Attribute
 {
-    public BepInPlugin(string GUID, string Name, string Version)
-    {
-        this.GUID = GUID;
-        this.Name = Name;
-        this.Version = Version;
-    }
-
+    public BepInPlugin(string GUID, string Name, string Version) => this.GUID = GUID;
     public string GUID { get; }
-    public string Name { get; }
-    public string Version { get; }
 }
 
 public static class Paths
@@ -32,7 +24,7 @@ public abstract class BaseUnityPlugin : MonoBehaviour
     protected BaseUnityPlugin()
     {
         var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-        Config = new ConfigFile(Path.Combine(Paths.ConfigPath, (meta?.GUID ?? GetType().FullName) + ".cfg"), false);
+        Config = new ConfigFile(Path.Combine(Paths.ConfigPath, (meta?.GUID ?? GetType().FullName) + ".cfg"));
     }
 
     public ConfigFile Config { get; }

@@ -11,47 +11,40 @@ namespace BepInEx.Configuration;
 // Plain "[Section]" / "Key = Value" text; lines starting with '#' are comments.
 public class ConfigFile
 {
+    readonly string path;
     readonly List<(string Section, string Key)> order = new();
-    readonly Dictionary<(string, string), string> values = new();
-    readonly Dictionary<(string, string), string> descriptions = new();
+    readonly Dictionary<(string, string), string> values = new(), descriptions = new();
 
-    public ConfigFile(string configPath, bool saveOnInit)
+    public ConfigFile(string configPath)
     {
-        ConfigFilePath = configPath;
-        if (File.Exists(configPath))
+        path = configPath;
+        if (!File.Exists(path)) return;
+        string section = "";
+        foreach (string raw in File.ReadAllLines(path))
         {
-            string section = "";
-            foreach (string raw in File.ReadAllLines(configPath))
-            {
-                string line = raw.Trim();
-                int equals = line.IndexOf('=');
-                if (line.StartsWith('[') && line.EndsWith(']')) section = line[1..^1].Trim();
-                else if (!line.StartsWith('#') && equals > 0)
-                    Store(section, line[..equals].Trim(), line[(equals + 1)..].Trim());
-            }
+            string line = raw.Trim();
+            int equals = line.IndexOf('=');
+            if (line.StartsWith('[') && line.EndsWith(']')) section = line[1..^1].Trim();
+            else if (!line.StartsWith('#') && equals > 0) Store(section, line[..equals].Trim(), line[(equals + 1)..].Trim());
         }
-        else if (saveOnInit) Save();
     }
-
-    public string ConfigFilePath { get; }
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)
     {
-        T value = values.TryGetValue((section, key), out string text) && TryRead(text, out T read) ? read : defaultValue;
         descriptions[(section, key)] = description;
-        var entry = new ConfigEntry<T>(this, section, key, defaultValue, value);
-        Store(section, key, Write(value));
-        Save();
-        return entry;
+        return new ConfigEntry<T>(this, section, key, defaultValue)
+        {
+            Value = values.TryGetValue((section, key), out string text) && TryRead(text, out T read) ? read : defaultValue
+        };
     }
 
-    public void Store(string section, string key, string text)
+    internal void Store(string section, string key, string text)
     {
         if (!values.ContainsKey((section, key))) order.Add((section, key));
         values[(section, key)] = text;
     }
 
-    public void Save()
+    internal void Save()
     {
         var lines = new List<string>();
         foreach (var group in order.GroupBy(entry => entry.Section))
@@ -60,24 +53,23 @@ public class ConfigFile
             foreach (var (section, key) in group)
             {
                 lines.Add("");
-                if (descriptions.TryGetValue((section, key), out string about) && !string.IsNullOrEmpty(about))
-                    lines.Add("## " + about);
+                if (!string.IsNullOrEmpty(descriptions.GetValueOrDefault((section, key)))) lines.Add("## " + descriptions[(section, key)]);
                 lines.Add(key + " = " + values[(section, key)]);
             }
             lines.Add("");
         }
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)));
-        File.WriteAllLines(ConfigFilePath, lines);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+        File.WriteAllLines(path, lines);
     }
 
-    public static string Write(object value) => value switch
+    internal static string Write(object value) => value switch
     {
         bool flag => flag ? "true" : "false",
         IFormattable formattable => formattable.ToString(null, CultureInfo.InvariantCulture),
         _ => value?.ToString() ?? ""
     };
 
-    public static bool TryRead<T>(string text, out T value)
+    static bool TryRead<T>(string text, out T value)
     {
         try
         {
@@ -95,22 +87,21 @@ public class ConfigFile
     }
 }
 
+// Setting the value stores it in the file and saves the file.
 public sealed class ConfigEntry<T>
 {
+    readonly ConfigFile file;
+    readonly string section, key;
     T value;
 
-    public ConfigEntry(ConfigFile configFile, string section, string key, T defaultValue, T value)
+    internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue)
     {
-        ConfigFile = configFile;
-        Section = section;
-        Key = key;
+        this.file = file;
+        this.section = section;
+        this.key = key;
         DefaultValue = defaultValue;
-        this.value = value;
     }
 
-    public ConfigFile ConfigFile { get; }
-    public string Section { get; }
-    public string Key { get; }
     public T DefaultValue { get; }
 
     public T Value
@@ -119,21 +110,20 @@ public sealed class ConfigEntry<T>
         set
         {
             this.value = value;
-            ConfigFile.Store(Section, Key, ConfigFile.Write(value));
-            ConfigFile.Save();
+            file.Store(section, key, ConfigFile.Write(value));
+            file.Save();
         }
     }
 }
 
 public readonly struct KeyboardShortcut
 {
-    public static readonly KeyboardShortcut Empty = default;
     readonly KeyCode[] modifiers;
 
     public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)
     {
         MainKey = mainKey;
-        this.modifiers = modifiers ?? Array.Empty<KeyCode>();
+        this.modifiers = modifiers;
     }
 
     public KeyCode MainKey { get; }
@@ -142,7 +132,7 @@ public readonly struct KeyboardShortcut
     // "LeftShift + P": modifiers first, the main key last; "None" for no shortcut.
     public override string ToString() => string.Join(" + ", Modifiers.Append(MainKey));
 
-    public static KeyboardShortcut Deserialize(string text)
+    internal static KeyboardShortcut Deserialize(string text)
     {
         KeyCode[] keys = text.Split('+').Select(key => Enum.Parse<KeyCode>(key.Trim(), true)).ToArray();
         return new KeyboardShortcut(keys[^1], keys[..^1]);

@@ -2,48 +2,39 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    /// <summary>
-    /// Instantiate: new components (constructors run), then the fields Unity serializes copied; the
-    /// stand-in's own component fields are all copied unless [NonSerialized]. References into the
-    /// copied hierarchy point at the copies.
-    /// </summary>
+    /// <summary>Instantiate: new components, then their serialized fields copied, references into the copy mapped.</summary>
     static class Cloner
     {
         static readonly Dictionary<Type, FieldInfo[]> fields = new();
         static readonly Assembly engine = typeof(Object).Assembly;
 
-        internal static Object Clone(Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion rotation)
+        internal static GameObject Clone(GameObject original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion rotation)
         {
             if (original is null) throw new ArgumentException("The Object you want to instantiate is null.");
-            var root = original as GameObject ?? (original as Component)?.gameObject;
             var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
-            if (root is null) return CloneAsset(original, map);
-
-            var copy = Build(root, map);
-            foreach (var (from, to) in map.ToArray()) if (from is Component and not Transform) CopyFields(from, to, map, 0);
-            copy.name = root.name + "(Clone)";
-            Transform source = root.transform, made = copy.transform;
+            var copy = Build(original, map);
+            foreach (var (from, to) in map) if (from is Component and not Transform) CopyFields(from, to, map, 0);
+            copy.name = original.name + "(Clone)";
+            Transform source = original.transform, made = copy.transform;
             made.Link(parent);
             if (position.HasValue) { made.position = position.Value; made.rotation = rotation; }
             else if (worldPositionStays)
             {
                 made.position = source.position; made.rotation = source.rotation;
-                if (parent is not null) made.localScale = Vector3.Scale(source.lossyScale, Inverse(parent.lossyScale));
+                if (parent is not null) made.localScale = Transform.Divide(source.lossyScale, parent.lossyScale);
             }
             copy.Refresh();
-            return map[original];
+            return copy;
         }
-        static Vector3 Inverse(Vector3 s) => new(s.x == 0f ? 0f : 1f / s.x, s.y == 0f ? 0f : 1f / s.y, s.z == 0f ? 0f : 1f / s.z);
 
         static GameObject Build(GameObject from, Dictionary<Object, Object> map)
         {
-            var to = new GameObject(from.name) { layer = from.layer, tag = from.tag };
+            var to = new GameObject(from.name) { layer = from.layer };
             to.m_active = from.m_active;
             Transform ft = from.transform, tt = to.transform;
             tt.localPosition = ft.localPosition; tt.localRotation = ft.localRotation; tt.localScale = ft.localScale;
@@ -52,21 +43,6 @@ namespace UnityEngine
                 if (c is not Transform && !c.m_destroyed) map[c] = to.Attach(Component.Make(c.GetType(), to));
             foreach (var child in ft.children) Build(child.m_gameObject, map).transform.Link(tt);
             return to;
-        }
-
-        static Object CloneAsset(Object original, Dictionary<Object, Object> map)
-        {
-            Object copy;
-            if (original is Material material) copy = new Material(material);
-            else if (original is ScriptableObject)
-            {
-                copy = (Object)Activator.CreateInstance(original.GetType(), true);
-                CopyFields(original, copy, map, 0);
-                Messages.Send(copy, "Awake");
-            }
-            else { copy = original.Duplicate(); CopyFields(original, copy, map, 0); }
-            copy.name = original.name + "(Clone)";
-            return copy;
         }
 
         static FieldInfo[] Fields(Type type)
@@ -103,12 +79,10 @@ namespace UnityEngine
             {
                 case null: return null;
                 case Object o: return map.TryGetValue(o, out var mapped) ? mapped : o;
-                case string: return v;
                 case Array a:
                     var array = Array.CreateInstance(a.GetType().GetElementType(), a.Length);
                     for (int i = 0; i < a.Length; i++) array.SetValue(Value(a.GetValue(i), map, depth), i);
                     return array;
-                case IDictionary d: return Activator.CreateInstance(d.GetType(), d);
             }
             var type = v.GetType();
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))

@@ -23,55 +23,32 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
-        public readonly float seconds;
+        internal readonly float seconds;
         public WaitForSeconds(float seconds) => this.seconds = seconds;
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
-        internal readonly MonoBehaviour owner;
+        readonly MonoBehaviour owner;
+        readonly IEnumerator routine;
         internal bool done;
-        readonly Stack<IEnumerator> stack = new();
         double resumeAt;
         int resumeFrame;
-        Coroutine waitFor;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            this.owner = owner;
-            stack.Push(routine);
-        }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; this.routine = routine; }
 
-        /// <summary>Runs the routine until it waits: null for a frame, WaitForSeconds by Time.time, a nested routine or coroutine until it ends.</summary>
+        /// <summary>Runs the routine on to its next wait: null for a frame, WaitForSeconds by Time.time.</summary>
         internal void Advance()
         {
-            while (!done)
-            {
-                if (owner == null || !owner.gameObject.activeInHierarchy) { done = true; return; }
-                if (waitFor != null) { if (!waitFor.done) return; waitFor = null; }
-                if (Time.frameCount < resumeFrame || Time.timeAsDouble + 1e-6 < resumeAt) return;
-                var top = stack.Peek();
-                bool more;
-                try { more = top.MoveNext(); }
-                catch (Exception e) { Debug.LogException(e); done = true; return; }
-                if (!more)
-                {
-                    stack.Pop();
-                    if (stack.Count == 0) done = true;
-                    continue;
-                }
-                switch (top.Current)
-                {
-                    case WaitForSeconds wait: resumeAt = Time.timeAsDouble + wait.seconds; return;
-                    case IEnumerator nested: stack.Push(nested); continue;
-                    case Coroutine other: waitFor = other; continue;
-                    default: resumeFrame = Time.frameCount + 1; return;
-                }
-            }
+            if (owner == null || !owner.gameObject.activeInHierarchy) { done = true; return; }
+            if (done || Time.frameCount < resumeFrame || Time.timeAsDouble + 1e-6 < resumeAt) return;
+            try { done = !routine.MoveNext(); }
+            catch (Exception e) { Debug.LogException(e); done = true; }
+            if (done) return;
+            if (routine.Current is WaitForSeconds wait) resumeAt = Time.timeAsDouble + wait.seconds;
+            else resumeFrame = Time.frameCount + 1;
         }
     }
 
@@ -80,7 +57,6 @@ namespace UnityEngine
     {
         internal static readonly List<MonoBehaviour> live = new();
         internal static readonly List<Coroutine> routines = new();
-        internal static readonly List<(Object target, double at)> doomed = new();
 
         public static void Step(float deltaTime = .02f)
         {
@@ -89,13 +65,11 @@ namespace UnityEngine
             var now = live.ToArray();
             foreach (var b in now)
                 if (!b.started && b.isActiveAndEnabled) { b.started = true; Messages.Send(b, "Start"); }
-            foreach (var message in new[] { "FixedUpdate", "Update", "LateUpdate" })
+            foreach (var message in new[] { "FixedUpdate", "Update" })
                 foreach (var b in now)
                     if (b.started && b.isActiveAndEnabled) Messages.Send(b, message);
             foreach (var c in routines.ToArray()) c.Advance();
             routines.RemoveAll(c => c.done);
-            foreach (var entry in doomed.ToArray())
-                if (entry.at <= Time.timeAsDouble + 1e-6) { doomed.Remove(entry); Object.DestroyImmediate(entry.target); }
         }
 
         public static void Run(float seconds, float deltaTime = .02f)

@@ -9,7 +9,7 @@ using System.Runtime.CompilerServices;
 namespace UnityEngine
 {
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -19,35 +19,22 @@ namespace UnityEngine
         public string name { get => GetName(); set => SetName(value); }
         internal virtual string GetName() => m_name;
         internal virtual void SetName(string value) => m_name = value;
-        public int GetInstanceID() => RuntimeHelpers.GetHashCode(this);
         public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && m_destroyed;
-        public override string ToString() => $"{name} ({GetType().FullName})";
 
         static bool Dead(Object o) => o is null || o.m_destroyed;
         public static bool operator ==(Object x, Object y) => Dead(x) || Dead(y) ? Dead(x) && Dead(y) : ReferenceEquals(x, y);
         public static bool operator !=(Object x, Object y) => !(x == y);
         public static implicit operator bool(Object o) => !Dead(o);
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, true, null, default);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)Cloner.Clone(original, parent, worldPositionStays, null, default);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-            (T)Cloner.Clone(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Cloner.Clone(original, parent, true, position, rotation);
+        public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays = false) =>
+            Cloner.Clone(original, parent, worldPositionStays, null, default);
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation, Transform parent = null) =>
+            Cloner.Clone(original, parent, true, position, rotation);
 
-        public static void Destroy(Object obj) => DestroyImmediate(obj);
-        public static void Destroy(Object obj, float t)
-        {
-            if (t > 0f && obj is not null) FrameDriver.doomed.Add((obj, Time.timeAsDouble + t));
-            else DestroyImmediate(obj);
-        }
-        public static void DestroyImmediate(Object obj) { if (!Dead(obj)) obj.Kill(); }
+        public static void Destroy(Object obj) { if (!Dead(obj)) obj.Kill(); }
         internal virtual void Kill() => m_destroyed = true;
         public static void DontDestroyOnLoad(Object target) { }
-        internal Object Duplicate() => (Object)MemberwiseClone();
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
             FrameDriver.live.OfType<T>().Where(b => b && (b as Component).gameObject.activeInHierarchy).ToArray();
@@ -55,10 +42,9 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type)
+        public static T CreateInstance<T>() where T : ScriptableObject
         {
-            var made = (ScriptableObject)Activator.CreateInstance(type, true);
+            var made = (T)Activator.CreateInstance(typeof(T), true);
             Messages.Send(made, "Awake");
             return made;
         }
@@ -70,19 +56,19 @@ namespace UnityEngine
 
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject?.transform;
-        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
         internal override string GetName() => m_gameObject?.name;
         internal override void SetName(string value) { if (m_gameObject is not null) m_gameObject.name = value; }
-        public bool CompareTag(string tag) => m_gameObject.CompareTag(tag);
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentsInParent<T>(includeInactive);
+        public T GetComponentInParent<T>(bool includeInactive = false)
+        {
+            for (var t = transform; t is not null; t = t.m_parent)
+                if (includeInactive || t.m_gameObject.activeInHierarchy)
+                    foreach (var c in t.m_gameObject.components) if (c is T found) return found;
+            return default;
+        }
 
         internal static Component Make(Type type, GameObject owner)
         {
@@ -148,8 +134,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal override void Woke() { FrameDriver.live.Add(this); Messages.Send(this, "Awake"); }
-        internal override void Enabled() => Messages.Send(this, "OnEnable");
-        internal override void Disabled() => Messages.Send(this, "OnDisable");
         internal override void Destroyed() => Messages.Send(this, "OnDestroy");
 
         public Coroutine StartCoroutine(IEnumerator routine)
@@ -165,8 +149,6 @@ namespace UnityEngine
             coroutine.Advance();
             return coroutine;
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopAllCoroutines() { foreach (var c in FrameDriver.routines) if (c.owner == (object)this) c.done = true; }
     }
 
     public sealed class GameObject : Object
@@ -174,10 +156,8 @@ namespace UnityEngine
         [NonSerialized] internal readonly List<Component> components = new();
         [NonSerialized] internal bool m_active = true, dying;
         public int layer;
-        public string tag = "Untagged";
         public Transform transform { get; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -186,7 +166,6 @@ namespace UnityEngine
             foreach (var type in components) AddComponent(type);
         }
 
-        public GameObject gameObject => this;
         public bool activeSelf => m_active;
         public bool activeInHierarchy
         {
@@ -202,7 +181,6 @@ namespace UnityEngine
             m_active = value;
             Refresh();
         }
-        public bool CompareTag(string tag) => this.tag == tag;
 
         internal void Refresh()
         {
@@ -227,14 +205,8 @@ namespace UnityEngine
             return c;
         }
 
-        public T GetComponent<T>()
-        {
-            foreach (var c in components) if (c is T t) return t;
-            return default;
-        }
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
+        public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
-        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
@@ -247,14 +219,6 @@ namespace UnityEngine
             found.AddRange(components.OfType<T>());
             foreach (var child in transform.children)
                 if (includeInactive || child.m_gameObject.m_active) child.m_gameObject.Collect(found, includeInactive);
-        }
-        public T GetComponentInParent<T>(bool includeInactive = false) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var found = new List<T>();
-            for (var t = transform; t is not null; t = t.m_parent)
-                if (includeInactive || t.m_gameObject.activeInHierarchy) found.AddRange(t.m_gameObject.components.OfType<T>());
-            return found.ToArray();
         }
 
         internal override void Kill()
@@ -282,35 +246,16 @@ namespace UnityEngine
                     method = t.GetMethod(message, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
                 found[(type, message)] = method;
             }
-            if (method is null) return;
-            try
-            {
-                if (method.Invoke(target, null) is IEnumerator routine && target is MonoBehaviour behaviour) behaviour.StartCoroutine(routine);
-            }
+            try { method?.Invoke(target, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
-
-    public static class Application
-    {
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public static event LogCallback logMessageReceived;
-        internal static void Raise(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
-    }
-
     public static class Debug
     {
-        public static void Log(object message) => Write(LogType.Log, message?.ToString(), "");
-        public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString(), "");
-        public static void LogError(object message) => Write(LogType.Error, message?.ToString(), "");
-        public static void LogException(Exception exception) =>
-            Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "");
-        static void Write(LogType type, string text, string trace)
-        {
-            (type == LogType.Log ? Console.Out : Console.Error).WriteLine(trace.Length == 0 ? text : text + "\n" + trace);
-            Application.Raise(text, trace, type);
-        }
+        public static void LogWarning(object message) => Console.Error.WriteLine(message);
+        public static void LogError(object message) => Console.Error.WriteLine(message);
+        public static void LogException(Exception exception) => LogError(exception.GetType().Name + ": " + exception.Message +
+            (string.IsNullOrEmpty(exception.StackTrace) ? "" : "\n" + exception.StackTrace));
     }
 }

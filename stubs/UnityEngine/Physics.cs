@@ -7,13 +7,8 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
-    public struct LayerMask
+    public static class LayerMask
     {
-        int m_Mask;
-        public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-        public static implicit operator LayerMask(int intVal) => new() { m_Mask = intVal };
-
         static readonly string[] names =
         {
             "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null, null, "character", "piece",
@@ -21,7 +16,6 @@ namespace UnityEngine
             "viewblock", null, "WaterVolume"
         };
         public static int NameToLayer(string layerName) => layerName == null ? -1 : Array.IndexOf(names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] ?? "" : "";
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -35,16 +29,12 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         public Collider collider { get; internal set; }
-        public Transform transform => collider ? collider.transform : null;
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
     }
 
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger;
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
-        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
 
         /// <summary>World AABB of the collider's local box, through position, rotation and lossy scale.</summary>
         public virtual Bounds bounds
@@ -91,19 +81,12 @@ namespace UnityEngine
     {
         public Vector3 center;
         public float radius = .5f, height = 2f;
-        public int direction = 1;
-        internal override (Vector3, Vector3) LocalBox()
-        {
-            Vector3 size = Vector3.one * (2f * radius);
-            size[direction] = Mathf.Max(height, 2f * radius);
-            return (center, size);
-        }
+        internal override (Vector3, Vector3) LocalBox() => (center, new(2f * radius, Mathf.Max(height, 2f * radius), 2f * radius));
     }
 
     public class MeshCollider : Collider
     {
         public Mesh sharedMesh;
-        public bool convex;
         internal override void Attached() => sharedMesh ??= GetComponent<MeshFilter>()?.sharedMesh;
         internal override (Vector3, Vector3) LocalBox() => sharedMesh ? (sharedMesh.bounds.center, sharedMesh.bounds.size) : (Vector3.zero, Vector3.zero);
     }
@@ -171,59 +154,19 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public float mass = 1f;
-        public bool isKinematic;
-
-        public Vector3 centerOfMass;
-        [NonSerialized] public Vector3 linearVelocity, angularVelocity;
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
+        [NonSerialized] public Vector3 linearVelocity;
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
     }
 
     /// <summary>Queries over enabled colliders' world bounds on active objects, and over terrain heights.</summary>
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
         internal static readonly List<Collider> colliders = new();
 
         static bool Accept(Collider c, int mask, QueryTriggerInteraction q) =>
-            c.enabled && !c.m_destroyed && (mask & (1 << c.gameObject.layer)) != 0 &&
+            c.enabled && (mask & (1 << c.gameObject.layer)) != 0 &&
             (!c.isTrigger || q == QueryTriggerInteraction.Collide) && c.gameObject.activeInHierarchy;
-
-        static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int mask, QueryTriggerInteraction q)
-        {
-            var hits = new List<RaycastHit>();
-            Vector3 d = direction.normalized;
-            if (d == Vector3.zero) return hits;
-            foreach (var c in colliders)
-            {
-                if (!Accept(c, mask, q)) continue;
-                if (c is TerrainCollider ground)
-                {
-                    if (ground.Ray(origin, d, maxDistance, out float at))
-                    {
-                        Vector3 p = origin + d * at;
-                        hits.Add(new RaycastHit { point = p, normal = ground.Normal(p.x, p.z), distance = at, collider = c });
-                    }
-                    continue;
-                }
-                Bounds b = c.bounds;
-                Vector3 lo = b.min, hi = b.max, normal = default;
-                float near = float.NegativeInfinity, far = float.PositiveInfinity;
-                bool miss = false;
-                for (int i = 0; i < 3 && !miss; i++)
-                {
-                    if (MathF.Abs(d[i]) < 1e-8f) { miss = origin[i] < lo[i] || origin[i] > hi[i]; continue; }
-                    float a = (lo[i] - origin[i]) / d[i], e = (hi[i] - origin[i]) / d[i];
-                    if (MathF.Min(a, e) > near) { near = MathF.Min(a, e); normal = default; normal[i] = -MathF.Sign(d[i]); }
-                    far = MathF.Min(far, MathF.Max(a, e));
-                }
-                // A ray that starts inside a collider does not hit it.
-                if (miss || near > far || near < 0f || near > maxDistance) continue;
-                hits.Add(new RaycastHit { point = origin + d * near, normal = normal, distance = near, collider = c });
-            }
-            return hits;
-        }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
@@ -233,8 +176,38 @@ namespace UnityEngine
         {
             hitInfo = default;
             bool found = false;
-            foreach (var hit in Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction))
-                if (!found || hit.distance < hitInfo.distance) { hitInfo = hit; found = true; }
+            Vector3 d = direction.normalized;
+            if (d == Vector3.zero) return false;
+            foreach (var c in colliders)
+            {
+                if (!Accept(c, layerMask, queryTriggerInteraction)) continue;
+                float at;
+                Vector3 normal = default;
+                if (c is TerrainCollider ground)
+                {
+                    if (!ground.Ray(origin, d, maxDistance, out at)) continue;
+                    Vector3 p = origin + d * at;
+                    normal = ground.Normal(p.x, p.z);
+                }
+                else
+                {
+                    Bounds b = c.bounds;
+                    Vector3 lo = b.min, hi = b.max;
+                    float far = float.PositiveInfinity;
+                    at = float.NegativeInfinity;
+                    bool miss = false;
+                    for (int i = 0; i < 3 && !miss; i++)
+                    {
+                        if (MathF.Abs(d[i]) < 1e-8f) { miss = origin[i] < lo[i] || origin[i] > hi[i]; continue; }
+                        float a = (lo[i] - origin[i]) / d[i], e = (hi[i] - origin[i]) / d[i];
+                        if (MathF.Min(a, e) > at) { at = MathF.Min(a, e); normal = default; normal[i] = -MathF.Sign(d[i]); }
+                        far = MathF.Min(far, MathF.Max(a, e));
+                    }
+                    // A ray that starts inside a collider does not hit it.
+                    if (miss || at > far || at < 0f || at > maxDistance) continue;
+                }
+                if (!found || at < hitInfo.distance) { hitInfo = new RaycastHit { point = origin + d * at, normal = normal, distance = at, collider = c }; found = true; }
+            }
             return found;
         }
 
@@ -245,7 +218,7 @@ namespace UnityEngine
         static int Fill(IEnumerable<Collider> found, Collider[] results)
         {
             int n = 0;
-            foreach (var c in found) { if (n >= results.Length) break; results[n++] = c; }
+            foreach (var c in found.Take(results.Length)) results[n++] = c;
             return n;
         }
         static Func<Collider, bool> Sphere(Vector3 position, float radius) => c =>

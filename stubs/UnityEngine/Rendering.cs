@@ -6,15 +6,15 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Vulkan = 21 }
+    public enum GraphicsDeviceType { Null = 4 }
     public enum IndexFormat { UInt16, UInt32 }
 }
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Repeat }
 
     public static class SystemInfo
     {
@@ -29,16 +29,8 @@ namespace UnityEngine
         List<List<int>> m_triangles = new() { new() };
 
         public IndexFormat indexFormat { get; set; }
-        public Bounds bounds { get; set; }
+        public Bounds bounds { get; private set; }
         public int vertexCount => m_vertices.Count;
-        public Vector3[] vertices { get => m_vertices.ToArray(); set => SetVertices(value); }
-        public Vector3[] normals { get => m_normals.ToArray(); set => SetNormals(value); }
-        public Vector2[] uv { get => m_uv.ToArray(); set => SetUVs(0, value); }
-        public int[] triangles
-        {
-            get => m_triangles.SelectMany(t => t).ToArray();
-            set { m_triangles = new() { new(value ?? Array.Empty<int>()) }; RecalculateBounds(); }
-        }
         public int subMeshCount
         {
             get => m_triangles.Count;
@@ -59,14 +51,12 @@ namespace UnityEngine
             m_triangles[submesh] = new(triangles ?? Array.Empty<int>());
             RecalculateBounds();
         }
-        public int[] GetTriangles(int submesh) => submesh < m_triangles.Count ? m_triangles[submesh].ToArray() : Array.Empty<int>();
 
-        public void RecalculateBounds()
+        void RecalculateBounds()
         {
-            if (m_vertices.Count == 0) { bounds = default; return; }
-            var b = new Bounds(m_vertices[0], Vector3.zero);
-            foreach (var v in m_vertices) b.Encapsulate(v);
-            bounds = b;
+            Vector3 lo = m_vertices.Count > 0 ? m_vertices[0] : default, hi = lo;
+            foreach (var v in m_vertices) { lo = Vector3.Min(lo, v); hi = Vector3.Max(hi, v); }
+            bounds = new Bounds(lo + (hi - lo) * .5f, hi - lo);
         }
         /// <summary>Area-weighted vertex normals from the triangles.</summary>
         public void RecalculateNormals()
@@ -85,54 +75,30 @@ namespace UnityEngine
         public void RecalculateTangents() { }
     }
 
-    public sealed class MeshFilter : Component
-    {
-        public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
-    }
+    public sealed class MeshFilter : Component { public Mesh sharedMesh; }
 
     public class Renderer : Component
     {
         Material[] m_materials = Array.Empty<Material>();
-        [NonSerialized] bool ownMaterial;
         public bool enabled { get; set; } = true;
         public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set => m_materials = value?.ToArray() ?? Array.Empty<Material>(); }
         public Material sharedMaterial
         {
             get => m_materials.Length > 0 ? m_materials[0] : null;
-            set { if (m_materials.Length == 0) m_materials = new Material[1]; m_materials[0] = value; ownMaterial = false; }
-        }
-        /// <summary>The renderer's own copy of its first material, made on first use.</summary>
-        public Material material
-        {
-            get
-            {
-                if (!ownMaterial && sharedMaterial != null)
-                {
-                    m_materials[0] = new Material(m_materials[0]) { name = m_materials[0].name + " (Instance)" };
-                    ownMaterial = true;
-                }
-                return sharedMaterial;
-            }
-            set => sharedMaterial = value;
+            set { if (m_materials.Length == 0) m_materials = new Material[1]; m_materials[0] = value; }
         }
     }
 
     public sealed class MeshRenderer : Renderer { }
-    public sealed class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh; }
+    public sealed class SkinnedMeshRenderer : Renderer { }
 
     public sealed class LineRenderer : Renderer
     {
         Vector3[] m_positions = Array.Empty<Vector3>();
         public bool useWorldSpace = true;
         public float widthMultiplier = 1f;
-        public int positionCount { get => m_positions.Length; set => Array.Resize(ref m_positions, Math.Max(0, value)); }
-        public void SetPositions(Vector3[] positions)
-        {
-            for (int i = 0; i < positions.Length && i < m_positions.Length; i++) m_positions[i] = positions[i];
-        }
-        public void SetPosition(int index, Vector3 position) => m_positions[index] = position;
-        public Vector3 GetPosition(int index) => m_positions[index];
+        public int positionCount { set => Array.Resize(ref m_positions, Math.Max(0, value)); }
+        public void SetPositions(Vector3[] positions) => Array.Copy(positions, m_positions, Math.Min(positions.Length, m_positions.Length));
     }
 
     public sealed class Shader : Object
@@ -165,19 +131,14 @@ namespace UnityEngine
             name = source.name;
         }
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
+        public Color color { set => values["_Color"] = value; }
+        public Texture mainTexture { set => values["_MainTex"] = value; }
         public bool HasProperty(string name) => values.ContainsKey(name) || (shader != null && shader.properties.Contains(name));
-        T Get<T>(string name) => values.TryGetValue(name, out var v) && v is T t ? t : default;
         public void SetColor(string name, Color value) => values[name] = value;
-        public Color GetColor(string name) => Get<Color>(name);
         public void SetFloat(string name, float value) => values[name] = value;
-        public float GetFloat(string name) => Get<float>(name);
         public void SetTexture(string name, Texture value) => values[name] = value;
-        public Texture GetTexture(string name) => Get<Texture>(name);
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class Texture : Object
@@ -191,37 +152,18 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         Color32[] pixels;
-        public TextureFormat format;
-        public bool mipChain, isReadable = true;
-        /// <summary>The encoded image that LoadImage was given, kept undecoded.</summary>
         public byte[] encodedImage;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-        {
-            format = textureFormat; this.mipChain = mipChain;
-            Reinitialize(width, height);
-        }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) => Resize(width, height);
 
-        public bool Reinitialize(int width, int height)
+        internal void Resize(int width, int height)
         {
             this.width = Math.Max(0, width); this.height = Math.Max(0, height);
             pixels = new Color32[this.width * this.height];
-            return true;
         }
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
-        public void SetPixels(Color[] colors) { for (int i = 0; i < colors.Length && i < pixels.Length; i++) pixels[i] = colors[i]; }
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y)
-        {
-            if (pixels.Length == 0) return default;
-            x = wrapMode == TextureWrapMode.Repeat ? (x % width + width) % width : Math.Clamp(x, 0, width - 1);
-            y = wrapMode == TextureWrapMode.Repeat ? (y % height + height) % height : Math.Clamp(y, 0, height - 1);
-            return pixels[y * width + x];
-        }
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
     public static class ImageConversion
@@ -232,9 +174,8 @@ namespace UnityEngine
             if (tex == null || data == null || data.Length < 24) return false;
             bool png = data[0] == 0x89 && data[1] == (byte)'P' && data[2] == (byte)'N' && data[3] == (byte)'G';
             if (!png && !(data[0] == 0xFF && data[1] == 0xD8)) return false;
-            if (png) tex.Reinitialize(BigEndian(data, 16), BigEndian(data, 20));
+            if (png) tex.Resize(BigEndian(data, 16), BigEndian(data, 20));
             tex.encodedImage = data;
-            tex.isReadable = !markNonReadable;
             return true;
         }
         static int BigEndian(byte[] d, int at) => d[at] << 24 | d[at + 1] << 16 | d[at + 2] << 8 | d[at + 3];
@@ -242,13 +183,12 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        /// <summary>In pixels, as Unity gives it.</summary>
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
+        public Texture2D texture;
+        public Rect rect;
+        public Vector2 pivot;
+        public float pixelsPerUnit;
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new() { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit };
+            new() { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
     }
 }

@@ -15,7 +15,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
         public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value.normalized; }
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
-        public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -28,12 +27,9 @@ namespace UnityEngine
             set => localRotation = m_parent is null ? value : Quaternion.Inverse(m_parent.rotation) * value.normalized;
         }
         public Vector3 lossyScale => m_parent is null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 position)
         {
@@ -45,21 +41,13 @@ namespace UnityEngine
             if (m_parent is not null) position = m_parent.InverseTransformPoint(position);
             return Divide(Quaternion.Inverse(m_localRotation) * (position - m_localPosition), m_localScale);
         }
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        static Vector3 Divide(Vector3 v, Vector3 s) =>
+        internal static Vector3 Divide(Vector3 v, Vector3 s) =>
             new(s.x == 0f ? 0f : v.x / s.x, s.y == 0f ? 0f : v.y / s.y, s.z == 0f ? 0f : v.z / s.z);
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public Transform root { get { var t = this; while (t.m_parent is not null) t = t.m_parent; return t; } }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
-        public bool IsChildOf(Transform parent)
-        {
-            for (var t = this; t is not null; t = t.m_parent) if (t == (object)parent) return true;
-            return false;
-        }
         public Transform Find(string n)
         {
             var t = this;
@@ -71,10 +59,9 @@ namespace UnityEngine
             return t;
         }
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
-            if (parent is not null && parent.IsChildOf(this)) return;
+            for (var t = parent; t is not null; t = t.m_parent) if (t == (object)this) return;
             Vector3 p = position, s = lossyScale;
             Quaternion r = rotation;
             Link(parent);

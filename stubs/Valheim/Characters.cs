@@ -5,6 +5,7 @@ using UnityEngine;
 using ItemData = ItemDrop.ItemData;
 using ItemType = ItemDrop.ItemData.ItemType;
 
+// The game's hover and use prompts reach pieces through these.
 public interface Hoverable
 {
     string GetHoverText();
@@ -14,36 +15,29 @@ public interface Hoverable
 public interface Interactable
 {
     bool Interact(Humanoid user, bool hold, bool alt);
-    bool UseItem(Humanoid user, ItemData item);
 }
 
-[Flags]
-public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, Everything = 7 }
+public enum DestructibleType { Default, Tree }
 
 public interface IDestructible
 {
     void Damage(HitData hit);
-    DestructibleType GetDestructibleType();
 }
 
 public class Skills : MonoBehaviour
 {
-    public enum SkillType
-    {
-        None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, ElementalMagic, BloodMagic, Unarmed,
-        Pickaxes, WoodCutting, Crossbows, Jump, Sneak, Run, Swim, Fishing, Cooking, Farming, Crafting, Ride, All
-    }
+    public enum SkillType { Pickaxes, WoodCutting }
 }
 
 public class HitData
 {
-    public enum HitType { Undefined, EnemyHit, PlayerHit }
+    public enum HitType { EnemyHit, PlayerHit }
 
     public struct DamageTypes
     {
-        public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
+        public float m_damage, m_pierce, m_chop, m_pickaxe;
 
-        public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+        public float GetTotalDamage() => m_damage + m_pierce;
     }
 
     public DamageTypes m_damage;
@@ -53,47 +47,26 @@ public class HitData
     public int m_toolTier;
     public HitType m_hitType;
     public Skills.SkillType m_skill;
-    public float m_skillLevel;
-    public ZDOID m_attacker = ZDOID.None;
+    public ZDOID m_attacker;
 
     public void SetAttacker(Character attacker) => m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
-
-    public Character GetAttacker()
-    {
-        GameObject found = ZNetScene.instance == null ? null : ZNetScene.instance.FindInstance(m_attacker);
-        return found != null ? found.GetComponent<Character>() : null;
-    }
 }
 
 [Serializable]
-public class Attack
-{
-    public string m_attackAnimation = "";
-    public float m_attackStamina = 10f;
-}
+public class Attack { }
 
-public class WeaponLoadState : MonoBehaviour
-{
-    public bool m_loaded;
-}
+public class WeaponLoadState : MonoBehaviour { }
 
 public class SEMan
 {
     public Character m_character;
-    public ZNetView m_nview;
-
-    public SEMan(Character character, ZNetView nview)
-    {
-        m_character = character;
-        m_nview = nview;
-    }
 
     // No status effect of the stock game changes these costs here; they stay at least zero.
     public void ModifySwimStaminaUsage(float baseStaminaUse, ref float staminaUse) => staminaUse = Mathf.Max(0f, staminaUse);
     public void ModifyRunStaminaDrain(float baseDrain, ref float drain) => drain = Mathf.Max(0f, drain);
 }
 
-public class Character : MonoBehaviour, IDestructible
+public class Character : MonoBehaviour
 {
     public ZNetView m_nview;
     public SEMan m_seman;
@@ -102,27 +75,21 @@ public class Character : MonoBehaviour, IDestructible
     public float m_health = 25f;
     public bool m_blocking;
 
-    public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
-    public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
-    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
+    public ZDOID GetZDOID() => m_nview.Valid() ? m_nview.GetZDO().m_uid : ZDOID.None;
+    public bool IsOwner() => m_nview.Owned();
     public Vector3 GetMoveDir() => m_moveDir;
     public Vector3 GetVelocity() => m_body != null ? m_body.linearVelocity : Vector3.zero;
     public Vector3 GetEyePoint() => transform.position + Vector3.up * 1.6f;
     public Vector3 GetLookDir() => transform.forward;
     public bool IsDead() => m_health <= 0f;
+    // No intro, teleport, dodge or minor action exists in this world.
     public bool InIntro() => false;
     public bool IsTeleporting() => false;
     public bool InDodge() => false;
     public bool IsBlocking() => m_blocking;
     public bool InMinorAction() => false;
     public bool CanMove() => !IsDead();
-    public bool IsAttached() => false;
-    public DestructibleType GetDestructibleType() => DestructibleType.Character;
-
-    public void Damage(HitData hit)
-    {
-        if (IsOwner() && !IsDead()) m_health -= hit.m_damage.GetTotalDamage();
-    }
+    public bool IsAttached() => Array.Exists(FindObjectsByType<ShipControlls>(FindObjectsSortMode.None), helm => helm.m_user == this);
 }
 
 public class Humanoid : Character
@@ -132,32 +99,27 @@ public class Humanoid : Character
     public ItemData m_leftItem;
     public ItemData m_shoulderItem;
     public ItemData m_utilityItem;
-    public Attack m_currentAttack;
     public int m_attacksStarted;
+    // The right hand shows a copy of the held item prefab's "attach" child.
+    public GameObject m_rightVisual;
 
     public Inventory GetInventory() => m_inventory;
 
+    // The stock world's equipment: two-handed weapons and tools in the right hand, capes on the shoulder.
     public bool EquipItem(ItemData item, bool triggerEquipEffects = true)
     {
-        if (item == null || !m_inventory.ContainsItem(item) || !item.IsEquipable()) return false;
-        if (IsItemEquiped(item)) return true;
+        if (item == null || !m_inventory.ContainsItem(item)) return false;
+        if (item == m_rightItem || item == m_leftItem || item == m_shoulderItem || item == m_utilityItem) return true;
         switch (item.m_shared.m_itemType)
         {
             case ItemType.Shoulder: UnequipItem(m_shoulderItem, false); m_shoulderItem = item; break;
-            case ItemType.Utility: UnequipItem(m_utilityItem, false); m_utilityItem = item; break;
-            case ItemType.Shield or ItemType.Bow or ItemType.TwoHandedWeaponLeft:
-                UnequipItem(m_leftItem, false);
-                if (item.m_shared.m_itemType != ItemType.Shield) UnequipItem(m_rightItem, false);
-                m_leftItem = item;
-                break;
-            case ItemType.OneHandedWeapon or ItemType.TwoHandedWeapon or ItemType.Torch or ItemType.Tool or ItemType.Attach_Atgeir:
+            case ItemType.TwoHandedWeapon or ItemType.Tool:
                 UnequipItem(m_rightItem, false);
-                if (item.m_shared.m_itemType is not (ItemType.OneHandedWeapon or ItemType.Torch)) UnequipItem(m_leftItem, false);
+                UnequipItem(m_leftItem, false);
                 m_rightItem = item;
                 break;
             default: return false;
         }
-        item.m_equipped = true;
         SetupEquipment();
         return true;
     }
@@ -169,25 +131,10 @@ public class Humanoid : Character
         if (m_leftItem == item) m_leftItem = null;
         if (m_shoulderItem == item) m_shoulderItem = null;
         if (m_utilityItem == item) m_utilityItem = null;
-        item.m_equipped = false;
         SetupEquipment();
     }
 
-    public bool IsItemEquiped(ItemData item) =>
-        item != null && (item == m_rightItem || item == m_leftItem || item == m_shoulderItem || item == m_utilityItem);
-
-    public ItemData GetCurrentWeapon() =>
-        m_rightItem != null && m_rightItem.IsWeapon() ? m_rightItem
-        : m_leftItem != null && m_leftItem.IsWeapon() ? m_leftItem : null;
-
-    public bool StartAttack(Character target, bool secondaryAttack)
-    {
-        ItemData weapon = GetCurrentWeapon();
-        if (weapon == null || IsDead()) return false;
-        m_currentAttack = secondaryAttack ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
-        m_attacksStarted++;
-        return true;
-    }
+    public ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem;
 
     public void SetupEquipment()
     {
@@ -195,19 +142,10 @@ public class Humanoid : Character
         ZDO zdo = m_nview.GetZDO();
         zdo.Set(ZDOVars.s_rightItem, Hash(m_rightItem));
         zdo.Set(ZDOVars.s_leftItem, Hash(m_leftItem));
-        m_rightVisual = ShowHeld(m_rightVisual, m_rightItem);
-        m_leftVisual = ShowHeld(m_leftVisual, m_leftItem);
+        if (m_rightVisual != null) Destroy(m_rightVisual);
+        Transform model = m_rightItem?.m_dropPrefab == null ? null : m_rightItem.m_dropPrefab.transform.Find("attach");
+        m_rightVisual = model == null ? null : Instantiate(model.gameObject, transform);
         static int Hash(ItemData item) => item?.m_dropPrefab == null ? 0 : item.m_dropPrefab.name.GetStableHashCode();
-    }
-
-    // The hands show a copy of the held item prefab's "attach" child.
-    public GameObject m_rightVisual, m_leftVisual;
-
-    public GameObject ShowHeld(GameObject shown, ItemData item)
-    {
-        if (shown != null) Destroy(shown);
-        Transform model = item?.m_dropPrefab == null ? null : item.m_dropPrefab.transform.Find("attach");
-        return model == null ? null : Instantiate(model.gameObject, transform);
     }
 }
 
@@ -217,11 +155,7 @@ public class Player : Humanoid
     public class Food
     {
         public string m_name;
-        public ItemData m_item;
         public float m_time;
-        public float m_health;
-        public float m_stamina;
-        public float m_eitr;
     }
 
     public static Player m_localPlayer;
@@ -229,23 +163,23 @@ public class Player : Humanoid
     public float m_runSpeed = 7f;
     public List<Food> m_foods = new();
     public List<string> m_messages = new();
-    public bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold, m_blockHold, m_jump, m_crouch, m_run, m_autoRun, m_dodge;
+    public bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold, m_run;
     public Vector3 m_lastPosition;
 
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
-        m_seman = new SEMan(this, m_nview);
+        m_seman = new SEMan { m_character = this };
         m_inventory = new Inventory("Inventory", null, 8, 4);
         m_lastPosition = transform.position;
-        if (IsOwner() && m_nview.GetZDO().GetLong(ZDOVars.s_playerID) == 0L)
-            m_nview.GetZDO().Set(ZDOVars.s_playerID, (long)UnityEngine.Random.Range(1, int.MaxValue));
+        if (IsOwner() && GetPlayerID() == 0L) m_nview.GetZDO().Set(ZDOVars.s_playerID, (long)UnityEngine.Random.Range(1, int.MaxValue));
     }
 
-    public long GetPlayerID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_playerID) : 0L;
+    public long GetPlayerID() => m_nview.Valid() ? m_nview.GetZDO().GetLong(ZDOVars.s_playerID) : 0L;
     public List<Food> GetFoods() => m_foods;
 
+    // Up to three foods; one may be eaten again once half its time has passed.
     public bool EatFood(ItemData item)
     {
         ItemData.SharedData shared = item.m_shared;
@@ -258,15 +192,11 @@ public class Player : Humanoid
             m_foods.Add(food = new Food { m_name = name });
         }
         else if (food.m_time > shared.m_foodBurnTime * 0.5f) return false;
-        food.m_item = item;
         food.m_time = shared.m_foodBurnTime;
-        food.m_health = shared.m_food;
-        food.m_stamina = shared.m_foodStamina;
-        food.m_eitr = shared.m_foodEitr;
         return true;
     }
 
-    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
         if (m_messages.Count >= 50) m_messages.RemoveAt(0);
         m_messages.Add(msg);
@@ -280,15 +210,11 @@ public class Player : Humanoid
         m_attackHold = attackHold;
         m_secondaryAttack = secondaryAttack;
         m_secondaryAttackHold = secondaryAttackHold;
-        m_blockHold = blockHold;
         m_blocking = block || blockHold;
-        m_jump = jump;
-        m_crouch = crouch;
         m_run = run;
-        m_autoRun = autoRun;
-        m_dodge = dodge;
     }
 
+    // Burns the foods, walks or runs along the ground, and starts an attack with the held weapon.
     public void Update()
     {
         if (this != m_localPlayer || !IsOwner()) return;
@@ -305,8 +231,7 @@ public class Player : Humanoid
         }
         if (m_body != null && dt > 0f) m_body.linearVelocity = (transform.position - m_lastPosition) / dt;
         m_lastPosition = transform.position;
-        if (m_attack || m_attackHold) StartAttack(null, false);
-        else if (m_secondaryAttack || m_secondaryAttackHold) StartAttack(null, true);
-        m_attack = m_secondaryAttack = m_jump = m_dodge = false;
+        if ((m_attack || m_attackHold || m_secondaryAttack || m_secondaryAttackHold) && GetCurrentWeapon() != null && !IsDead()) m_attacksStarted++;
+        m_attack = m_secondaryAttack = false;
     }
 }

@@ -6,8 +6,6 @@ using ItemData = ItemDrop.ItemData;
 
 public class Inventory
 {
-    public string m_name;
-    public Sprite m_bkg;
     public int m_width;
     public int m_height;
     public List<ItemData> m_inventory = new();
@@ -15,8 +13,6 @@ public class Inventory
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }
@@ -31,7 +27,7 @@ public class Inventory
     public float GetTotalWeight()
     {
         float weight = 0f;
-        foreach (ItemData item in m_inventory) weight += item.GetWeight();
+        foreach (ItemData item in m_inventory) weight += item.m_shared.m_weight * item.m_stack;
         return weight;
     }
 
@@ -47,6 +43,7 @@ public class Inventory
         return stack <= room;
     }
 
+    // Tops up the stacks of the same kind first, then fills empty slots.
     public bool AddItem(ItemData item)
     {
         if (item == null || !CanAddItem(item)) return false;
@@ -59,11 +56,8 @@ public class Inventory
             held.m_stack += moved;
             left -= moved;
         }
-        bool first = true;
-        while (left > 0)
+        for (ItemData part = item; left > 0; part = item.Clone())
         {
-            ItemData part = first ? item : item.Clone();
-            first = false;
             part.m_stack = Mathf.Min(left, max);
             left -= part.m_stack;
             part.m_gridPos = FindEmptySlot();
@@ -105,20 +99,6 @@ public class Inventory
         return true;
     }
 
-    public void RemoveItem(string name, int amount)
-    {
-        foreach (ItemData item in m_inventory.ToArray())
-        {
-            if (amount <= 0) break;
-            if (item.m_shared.m_name != name) continue;
-            int taken = Mathf.Min(amount, item.m_stack);
-            item.m_stack -= taken;
-            amount -= taken;
-            if (item.m_stack <= 0) m_inventory.Remove(item);
-        }
-        Changed();
-    }
-
     public ItemData GetItem(string name, int quality = -1, bool isPrefabName = false) =>
         m_inventory.Find(item => (isPrefabName ? item.m_dropPrefab != null && item.m_dropPrefab.name == name
             : item.m_shared.m_name == name) && (quality < 0 || item.m_quality == quality));
@@ -140,12 +120,9 @@ public class Inventory
         {
             pkg.Write(item.m_dropPrefab == null ? "" : item.m_dropPrefab.name);
             pkg.Write(item.m_stack);
-            pkg.Write(item.m_durability);
             pkg.Write(item.m_gridPos.x);
             pkg.Write(item.m_gridPos.y);
-            pkg.Write(item.m_equipped);
             pkg.Write(item.m_quality);
-            pkg.Write(item.m_variant);
             pkg.Write(item.m_worldLevel);
             pkg.Write(item.m_customData.Count);
             foreach (KeyValuePair<string, string> pair in item.m_customData)
@@ -156,72 +133,55 @@ public class Inventory
         }
     }
 
+    // Items whose prefab ObjectDB doesn't know are dropped.
     public void Load(ZPackage pkg)
     {
         m_inventory.Clear();
-        int count = pkg.ReadInt();
-        for (int i = 0; i < count; i++)
+        for (int count = pkg.ReadInt(); count > 0; count--)
         {
-            string name = pkg.ReadString();
-            int stack = pkg.ReadInt();
-            float durability = pkg.ReadSingle();
-            Vector2i pos = new(pkg.ReadInt(), pkg.ReadInt());
-            bool equipped = pkg.ReadBool();
-            int quality = pkg.ReadInt(), variant = pkg.ReadInt(), worldLevel = pkg.ReadInt();
-            Dictionary<string, string> data = new();
-            for (int n = pkg.ReadInt(); n > 0; n--) data[pkg.ReadString()] = pkg.ReadString();
-            GameObject prefab = ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab(name);
-            if (prefab == null) continue;
-            ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            GameObject prefab = ObjectDB.instance == null ? null : ObjectDB.instance.GetItemPrefab(pkg.ReadString());
+            ItemData item = prefab == null ? new ItemData() : prefab.GetComponent<ItemDrop>().m_itemData.Clone();
             item.m_dropPrefab = prefab;
-            item.m_stack = stack;
-            item.m_durability = durability;
-            item.m_gridPos = pos;
-            item.m_equipped = equipped;
-            item.m_quality = quality;
-            item.m_variant = variant;
-            item.m_worldLevel = worldLevel;
-            item.m_customData = data;
-            m_inventory.Add(item);
+            item.m_stack = pkg.ReadInt();
+            item.m_gridPos = new Vector2i(pkg.ReadInt(), pkg.ReadInt());
+            item.m_quality = pkg.ReadInt();
+            item.m_worldLevel = pkg.ReadInt();
+            item.m_customData = new();
+            for (int n = pkg.ReadInt(); n > 0; n--) item.m_customData[pkg.ReadString()] = pkg.ReadString();
+            if (prefab != null) m_inventory.Add(item);
         }
         Changed();
     }
 }
 
-public class Container : MonoBehaviour, Hoverable, Interactable
+public class Container : MonoBehaviour, Interactable
 {
     public string m_name = "Container";
     public int m_width = 3;
     public int m_height = 2;
     public Inventory m_inventory;
     public ZNetView m_nview;
-    public bool m_inUse;
-    public bool m_loading;
 
+    // The contents are kept in the record, read when it wakes and written on every change.
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_inventory = new Inventory(m_name, null, m_width, m_height);
-        m_inventory.m_onChanged = OnContainerChanged;
-        if (m_nview == null || !m_nview.IsValid()) return;
-        string saved = m_nview.GetZDO().GetString("items");
-        if (string.IsNullOrEmpty(saved)) return;
-        m_loading = true;
-        m_inventory.Load(new ZPackage(saved));
-        m_loading = false;
+        string saved = m_nview.Valid() ? m_nview.GetZDO().GetString("items") : "";
+        if (saved != "") m_inventory.Load(new ZPackage(saved));
+        m_inventory.m_onChanged = Save;
     }
 
-    public void OnContainerChanged()
+    void Save()
     {
-        if (m_loading || m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        if (!m_nview.Owned()) return;
         ZPackage pkg = new();
         m_inventory.Save(pkg);
         m_nview.GetZDO().Set("items", pkg.GetBase64());
     }
 
     public Inventory GetInventory() => m_inventory;
-    public bool IsInUse() => m_inUse;
-    public void SetInUse(bool inUse) => m_inUse = inUse;
+    public bool IsInUse() => InventoryGui.instance != null && InventoryGui.instance.m_currentContainer == this;
 
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
@@ -229,10 +189,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         InventoryGui.instance.Show(this);
         return true;
     }
-
-    public bool UseItem(Humanoid user, ItemData item) => false;
-    public string GetHoverText() => m_name + "\n[$KEY_Use] Open";
-    public string GetHoverName() => m_name;
 }
 
 public class InventoryGui : MonoBehaviour
@@ -243,19 +199,15 @@ public class InventoryGui : MonoBehaviour
 
     public void Awake() => instance = this;
     public static bool IsVisible() => instance != null && instance.m_visible;
-    public bool IsContainerOpen() => m_currentContainer != null;
 
     public void Show(Container container)
     {
-        if (m_currentContainer != null && m_currentContainer != container) m_currentContainer.SetInUse(false);
         m_currentContainer = container;
-        container?.SetInUse(true);
         m_visible = true;
     }
 
     public void Hide()
     {
-        if (m_currentContainer != null) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
         m_visible = false;
     }

@@ -4,20 +4,10 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 
-public struct ZDOID : IEquatable<ZDOID>
+public readonly record struct ZDOID(long UserID, uint ID)
 {
     public static readonly ZDOID None = default;
-    public long UserID;
-    public uint ID;
-
-    public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public bool IsNone() => UserID == 0 && ID == 0;
-    public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
-    public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
-    public override int GetHashCode() => HashCode.Combine(UserID, ID);
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
-    public override string ToString() => UserID + ":" + ID;
+    public bool IsNone() => this == None;
 }
 
 /// <summary>A networked object's record: keyed values (string keys hash to the int keys), owner,
@@ -34,40 +24,22 @@ public class ZDO
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) => m_prefab = prefab;
     public Vector3 GetPosition() =>
         ZNetScene.m_instances.TryGetValue(this, out ZNetView view) && view ? view.transform.position : m_position;
-    public void SetPosition(Vector3 position) => m_position = position;
 
     T Get<T>(int key, T defaultValue) => m_values.TryGetValue(key, out object value) && value is T typed ? typed : defaultValue;
-    public void Set(int key, int value) => m_values[key] = value;
-    public void Set(int key, long value) => m_values[key] = value;
-    public void Set(int key, float value) => m_values[key] = value;
-    public void Set(int key, bool value) => m_values[key] = value;
-    public void Set(int key, string value) => m_values[key] = value;
-    public void Set(int key, Vector3 value) => m_values[key] = value;
-    public void Set(int key, ZDOID value) => m_values[key] = value;
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, ZDOID value) => Set(name.GetStableHashCode(), value);
+    public void Set<T>(int key, T value) => m_values[key] = value;
+    public void Set<T>(string name, T value) => m_values[name.GetStableHashCode()] = value;
     public int GetInt(int key, int defaultValue = 0) => Get(key, defaultValue);
     public long GetLong(int key, long defaultValue = 0) => Get(key, defaultValue);
-    public float GetFloat(int key, float defaultValue = 0f) => Get(key, defaultValue);
     public bool GetBool(int key, bool defaultValue = false) => Get(key, defaultValue);
-    public string GetString(int key, string defaultValue = "") => Get(key, defaultValue);
-    public Vector3 GetVec3(int key, Vector3 defaultValue) => Get(key, defaultValue);
-    public ZDOID GetZDOID(int key) => Get(key, ZDOID.None);
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public long GetLong(string name, long defaultValue = 0) => GetLong(name.GetStableHashCode(), defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
-    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
+    public int GetInt(string name, int defaultValue = 0) => Get(name.GetStableHashCode(), defaultValue);
+    public long GetLong(string name, long defaultValue = 0) => Get(name.GetStableHashCode(), defaultValue);
+    public float GetFloat(string name, float defaultValue = 0f) => Get(name.GetStableHashCode(), defaultValue);
+    public bool GetBool(string name, bool defaultValue = false) => Get(name.GetStableHashCode(), defaultValue);
+    public string GetString(string name, string defaultValue = "") => Get(name.GetStableHashCode(), defaultValue);
+    public Vector3 GetVec3(string name, Vector3 defaultValue) => Get(name.GetStableHashCode(), defaultValue);
+    public ZDOID GetZDOID(string name) => Get(name.GetStableHashCode(), ZDOID.None);
 }
 
 public static class ZDOVars
@@ -82,10 +54,9 @@ public static class ZDOVars
 /// <summary>Hands out the records by id. The one peer's session id owns what it makes.</summary>
 public class ZDOMan
 {
-    static ZDOMan s_instance;
-    public static ZDOMan instance => s_instance ??= new ZDOMan();
+    public static ZDOMan instance { get; } = new();
     public readonly Dictionary<ZDOID, ZDO> m_objectsByID = new();
-    public uint m_nextUid = 1;
+    uint m_nextUid = 1;
 
     public static long GetSessionID() => 1L;
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
@@ -101,7 +72,7 @@ public class ZDOMan
 /// <summary>Binary package for RPC arguments and stored blobs; reads start where the data starts.</summary>
 public class ZPackage
 {
-    public readonly MemoryStream m_stream = new();
+    readonly MemoryStream m_stream = new();
     readonly BinaryWriter m_writer;
     readonly BinaryReader m_reader;
 
@@ -113,22 +84,15 @@ public class ZPackage
 
     public void Write(string value) => m_writer.Write(value ?? "");
     public void Write(int value) => m_writer.Write(value);
-    public void Write(long value) => m_writer.Write(value);
     public void Write(float value) => m_writer.Write(value);
     public void Write(bool value) => m_writer.Write(value);
     public void Write(Vector3 value) { m_writer.Write(value.x); m_writer.Write(value.y); m_writer.Write(value.z); }
     public void Write(ZDOID value) { m_writer.Write(value.UserID); m_writer.Write(value.ID); }
-    public void Write(byte[] value) { m_writer.Write(value.Length); m_writer.Write(value); }
-    public void Write(ZPackage value) => Write(value.GetArray());
     public string ReadString() => m_reader.ReadString();
     public int ReadInt() => m_reader.ReadInt32();
-    public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public bool ReadBool() => m_reader.ReadBoolean();
     public Vector3 ReadVector3() => new(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
     public ZDOID ReadZDOID() => new(m_reader.ReadInt64(), m_reader.ReadUInt32());
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
-    public ZPackage ReadPackage() => new(ReadByteArray());
 }
 
 public class ZNet : MonoBehaviour
@@ -136,8 +100,6 @@ public class ZNet : MonoBehaviour
     public static ZNet instance;
     public void Awake() => instance = this;
     public double GetTimeSeconds() => Time.timeAsDouble;
-    public bool IsServer() => true;
-    public long GetUID() => ZDOMan.GetSessionID();
 }
 
 /// <summary>Makes its object's record when it wakes (prefab hash from the object's prefab name) and
@@ -168,7 +130,6 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() { Init(); return m_zdo != null; }
     public ZDO GetZDO() { Init(); return m_zdo; }
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void Destroy()
     {
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
@@ -197,6 +158,13 @@ public class ZNetView : MonoBehaviour
     }
 }
 
+// Stand-in shorthands: a missing or destroyed view is neither valid nor owned.
+static class ZNetViewChecks
+{
+    public static bool Valid(this ZNetView view) => view != null && view.IsValid();
+    public static bool Owned(this ZNetView view) => view != null && view.IsOwner();
+}
+
 public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
@@ -210,11 +178,9 @@ public class ZNetScene : MonoBehaviour
         foreach (GameObject prefab in m_prefabs)
             if (prefab != null) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
-    public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
-    public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
-    public GameObject FindInstance(ZDOID id) => FindInstance(ZDOMan.instance.GetZDO(id));
-    public GameObject FindInstance(ZDO zdo) =>
-        zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) && view ? view.gameObject : null;
+    public GameObject GetPrefab(string name) => m_namedPrefabs.GetValueOrDefault(name.GetStableHashCode());
+    public GameObject FindInstance(ZDOID id) =>
+        ZDOMan.instance.GetZDO(id) is ZDO zdo && m_instances.TryGetValue(zdo, out ZNetView view) && view ? view.gameObject : null;
     public void Destroy(GameObject go)
     {
         go.GetComponent<ZNetView>()?.OnDestroy();

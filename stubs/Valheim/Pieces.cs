@@ -5,14 +5,13 @@ using UnityEngine;
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc, Crafting, BuildingWorkbench, BuildingStonecutter, Furniture }
+    public enum PieceCategory { Misc, Crafting, BuildingWorkbench }
 
     [Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_amountPerLevel = 1;
         public bool m_recover = true;
     }
 
@@ -32,17 +31,13 @@ public class Piece : MonoBehaviour
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        if (m_nview != null && m_nview.IsValid()) m_creator = m_nview.GetZDO().GetLong("creator");
+        if (m_nview.Valid()) m_creator = m_nview.GetZDO().GetLong("creator");
     }
 
     public void SetCreator(long uid, string platformUserID)
     {
         m_creator = uid;
-        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner())
-        {
-            m_nview.GetZDO().Set("creator", uid);
-            m_nview.GetZDO().Set("creatorName", platformUserID ?? "");
-        }
+        if (m_nview.Owned()) m_nview.GetZDO().Set("creator", uid);
     }
 
     public long GetCreator() => m_creator;
@@ -55,7 +50,6 @@ public class PieceTable : MonoBehaviour
 
 public class CraftingStation : MonoBehaviour
 {
-    public string m_name = "";
     public bool m_craftRequireRoof = true;
     public bool m_craftRequireFire;
     public List<GameObject> m_attachedExtensions = new();

@@ -1,7 +1,7 @@
 // Stand-in for the game's pickables and growing plants, written from the mod's calls.
 using UnityEngine;
 
-public class Pickable : MonoBehaviour, Hoverable, Interactable
+public class Pickable : MonoBehaviour, Interactable
 {
     public GameObject m_hideWhenPicked;
     public GameObject m_itemPrefab;
@@ -24,15 +24,16 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        if (m_nview == null || !m_nview.IsValid()) return;
+        if (!m_nview.Valid()) return;
         m_nview.Register<bool>("RPC_SetPicked", RPC_SetPicked);
         m_nview.Register("RPC_Pick", RPC_Pick);
         SetPicked(m_nview.GetZDO().GetBool("picked"));
     }
 
+    // The owner lets a picked plant grow back after m_respawnTimeMinutes.
     public void Update()
     {
-        if (!m_picked || m_respawnTimeMinutes <= 0f || m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        if (!m_picked || m_respawnTimeMinutes <= 0f || !m_nview.Owned()) return;
         double pickedAt = m_nview.GetZDO().GetLong("picked_time") * 0.001;
         if (ZNet.instance.GetTimeSeconds() - pickedAt > m_respawnTimeMinutes * 60f)
             m_nview.InvokeRPC(ZNetView.Everybody, "RPC_SetPicked", false);
@@ -43,7 +44,7 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
 
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
-        if (repeat || !CanBePicked() || m_nview == null || !m_nview.IsValid()) return false;
+        if (repeat || !CanBePicked() || !m_nview.Valid()) return false;
         m_nview.InvokeRPC("RPC_Pick");
         return true;
     }
@@ -77,17 +78,11 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
         m_picked = picked;
         if (m_hideWhenPicked != null) m_hideWhenPicked.SetActive(!picked);
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-    public string GetHoverText() => m_picked ? "" : GetHoverName() + "\n[$KEY_Use] Pick";
-
-    public string GetHoverName() => !string.IsNullOrEmpty(m_overrideName) ? m_overrideName
-        : m_itemPrefab != null ? m_itemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : name;
 }
 
-public class Plant : MonoBehaviour, Hoverable
+public class Plant : MonoBehaviour
 {
-    public enum Status { Healthy, NoSpace, NotCultivated, WrongBiome, TooHot, TooCold }
+    public enum Status { Healthy, NoSpace, NotCultivated, WrongBiome }
 
     public string m_name = "Plant";
     public float m_growTime = 10f;
@@ -114,14 +109,15 @@ public class Plant : MonoBehaviour, Hoverable
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
-        if (m_nview.GetZDO().GetLong("plantTime") == 0L)
+        if (m_nview.Owned() && m_nview.GetZDO().GetLong("plantTime") == 0L)
             m_nview.GetZDO().Set("plantTime", (long)(ZNet.instance.GetTimeSeconds() * 1000d) + 1L);
     }
 
+    // Every 2 s: shows whether it can grow; the owner removes it if it can't and may not wait, or
+    // grows it once its grow time (m_growTime..m_growTimeMax, fixed per record) has passed.
     public void Update()
     {
-        if (Time.time < m_nextCheck || m_nview == null || !m_nview.IsValid()) return;
+        if (Time.time < m_nextCheck || !m_nview.Valid()) return;
         m_nextCheck = Time.time + 2f;
         m_status = ComputeStatus();
         bool healthy = m_status == Status.Healthy;
@@ -134,24 +130,16 @@ public class Plant : MonoBehaviour, Hoverable
             return;
         }
         double planted = m_nview.GetZDO().GetLong("plantTime") * 0.001;
-        if (ZNet.instance.GetTimeSeconds() - planted >= GetGrowTime()) Grow();
+        float growTime = Mathf.Lerp(m_growTime, m_growTimeMax, (float)new System.Random(m_nview.GetZDO().m_uid.GetHashCode()).NextDouble());
+        if (ZNet.instance.GetTimeSeconds() - planted >= growTime) Grow();
     }
 
-    public float GetGrowTime()
-    {
-        System.Random random = new(m_nview.GetZDO().m_uid.GetHashCode());
-        return Mathf.Lerp(m_growTime, m_growTimeMax, (float)random.NextDouble());
-    }
-
+    // This world has only Meadows and Black Forest, neither too hot nor too cold.
     public Status ComputeStatus()
     {
         Vector3 position = transform.position;
         Heightmap map = Heightmap.FindHeightmap(position);
-        if (map == null) return Status.WrongBiome;
-        Heightmap.Biome biome = map.GetBiome(position);
-        if ((biome & m_biome) == 0) return Status.WrongBiome;
-        if (!m_tolerateHeat && biome == Heightmap.Biome.AshLands) return Status.TooHot;
-        if (!m_tolerateCold && (biome == Heightmap.Biome.Mountain || biome == Heightmap.Biome.DeepNorth)) return Status.TooCold;
+        if (map == null || (map.GetBiome(position) & m_biome) == 0) return Status.WrongBiome;
         if (m_needCultivatedGround && !map.IsCultivated(position)) return Status.NotCultivated;
         int count = Physics.OverlapSphereNonAlloc(position, m_growRadius, s_space,
             LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid"), QueryTriggerInteraction.Ignore);
@@ -168,7 +156,4 @@ public class Plant : MonoBehaviour, Hoverable
         grown.transform.localScale = Vector3.one * Random.Range(m_minScale, m_maxScale);
         m_nview.Destroy();
     }
-
-    public string GetHoverText() => m_name + (m_status == Status.Healthy ? "" : "\n" + m_status);
-    public string GetHoverName() => m_name;
 }

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum LiquidType { Water, Tar }
+public enum LiquidType { Water }
 
 /// <summary>Liquid sampling: a point inside a water volume's box reads that volume's surface, any
 /// other point reads -10000.</summary>
@@ -12,12 +12,12 @@ public static class Floating
     public static float GetLiquidLevel(Vector3 p, float waveFactor = 1f, LiquidType type = LiquidType.Water)
     {
         WaterVolume volume = null;
-        return type == LiquidType.Water ? GetWaterLevel(p, ref volume) : -10000f;
+        return GetWaterLevel(p, ref volume);
     }
     public static float GetWaterLevel(Vector3 p, ref WaterVolume previousAndOut)
     {
         if (previousAndOut == null || !previousAndOut.IsInside(p)) previousAndOut = WaterVolume.Instances.Find(volume => volume.IsInside(p));
-        return previousAndOut != null ? previousAndOut.GetWaterSurface(p) : -10000f;
+        return previousAndOut != null ? previousAndOut.transform.position.y : -10000f;
     }
 }
 
@@ -26,16 +26,10 @@ public static class Floating
 public class WaterVolume : MonoBehaviour
 {
     public static readonly List<WaterVolume> Instances = new();
-    public BoxCollider m_collider;
 
-    public void Awake()
-    {
-        if (m_collider == null) m_collider = GetComponent<BoxCollider>();
-        Instances.Add(this);
-    }
+    public void Awake() => Instances.Add(this);
     public void OnDestroy() => Instances.Remove(this);
-    public bool IsInside(Vector3 point) => m_collider != null && m_collider.bounds.Contains(point);
-    public float GetWaterSurface(Vector3 point, float waveFactor = 1f) => transform.position.y;
+    public bool IsInside(Vector3 point) => GetComponent<BoxCollider>() is BoxCollider box && box.bounds.Contains(point);
 }
 
 /// <summary>A rowed or sailed hull. CustomFixedUpdate samples the water at five float points (the
@@ -84,7 +78,7 @@ public class Ship : MonoBehaviour
     public void FixedUpdate() => CustomFixedUpdate(Time.fixedDeltaTime);
     public void CustomFixedUpdate(float fixedDeltaTime)
     {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        if (!m_nview.Owned()) return;
         Vector3 center = m_body.position;
         Vector3 half = m_floatCollider != null ? m_floatCollider.size * 0.5f : new Vector3(1f, 0f, 2.5f);
         Vector3 side = transform.right * half.x, ahead = transform.forward * half.z;
@@ -134,7 +128,7 @@ public class Ship : MonoBehaviour
 }
 
 /// <summary>The ship's steering place: using it takes the helm, using it again lets go.</summary>
-public class ShipControlls : MonoBehaviour, Hoverable, Interactable
+public class ShipControlls : MonoBehaviour, Interactable
 {
     public string m_hoverText = "";
     [NonSerialized] public Humanoid m_user;
@@ -148,15 +142,9 @@ public class ShipControlls : MonoBehaviour, Hoverable, Interactable
         else return false;
         return true;
     }
-    public string GetHoverText() => Localization.instance.Localize("[<color=yellow><b>$KEY_Use</b></color>] " + m_hoverText);
-    public string GetHoverName() => m_hoverText;
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
-public interface IMonoUpdater
-{
-    void CustomUpdate(float deltaTime, float time);
-}
+public interface IMonoUpdater { }
 
 public class FishingFloat : MonoBehaviour { }
 
@@ -185,16 +173,15 @@ public class Fish : MonoBehaviour, IMonoUpdater
         Instances.Add(this);
     }
     public void OnDestroy() => Instances.Remove(this);
-    public void Update() => CustomUpdate(Time.deltaTime, Time.time);
-    public void CustomUpdate(float deltaTime, float time)
+    public void Update()
     {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || IsOutOfWater()) return;
-        m_swimTimer -= deltaTime;
+        if (!m_nview.Owned() || IsOutOfWater()) return;
+        m_swimTimer -= Time.deltaTime;
         if (m_swimTimer <= 0f) RandomizeWaypoint();
         if (!m_haveWaypoint) return;
         Vector3 to = m_waypoint - transform.position;
         if (new Vector2(to.x, to.z).sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(new Vector3(to.x, 0f, to.z));
-        transform.position = Vector3.MoveTowards(transform.position, m_waypoint, m_speed * deltaTime);
+        transform.position = Vector3.MoveTowards(transform.position, m_waypoint, m_speed * Time.deltaTime);
     }
 
     public bool RandomizeWaypoint()
@@ -217,7 +204,7 @@ public class Fish : MonoBehaviour, IMonoUpdater
 
     public bool IsHooked() => m_fishingFloat != null;
     public bool IsOutOfWater() => transform.position.y > Floating.GetLiquidLevel(transform.position);
-    public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
+    public ZDOID GetZDOID() => m_nview.Valid() ? m_nview.GetZDO().m_uid : ZDOID.None;
 
     /// <summary>Puts the fish's own item (or its pickup item) into the character's inventory and
     /// removes the fish.</summary>
@@ -233,32 +220,26 @@ public class Fish : MonoBehaviour, IMonoUpdater
     }
 }
 
-/// <summary>One zone's spawner: every m_spawnInterval seconds each enabled entry below its cap in
-/// the zone (the 64 m tile around this object) is spawned at a random point of its biome and
-/// altitude; below the water level the point is half-way down to the ground.</summary>
+/// <summary>One zone's spawner: every m_spawnInterval seconds each entry below its cap in the zone
+/// (the 64 m tile around this object) is spawned at a random point no higher than m_maxAltitude;
+/// below the water level the point is half-way down to the ground.</summary>
 public class SpawnSystem : MonoBehaviour
 {
     [Serializable]
     public class SpawnData
     {
-        public string m_name = "";
-        public bool m_enabled = true;
         public GameObject m_prefab;
-        public Heightmap.Biome m_biome = Heightmap.Biome.All;
         public int m_maxSpawned = 1;
         public int m_groupSizeMin = 1, m_groupSizeMax = 1;
-        public float m_groupRadius = 3f;
-        public float m_minAltitude = -1000f, m_maxAltitude = 1000f;
+        public float m_maxAltitude = 1000f;
     }
 
     const float ZoneHalf = 32f;
-    public static readonly List<SpawnSystem> m_instances = new();
     public List<SpawnSystemList> m_spawnLists = new();
     public float m_spawnInterval = 10f;
     [NonSerialized] public float m_nextSpawn;
 
-    public void Awake() => m_instances.Add(this);
-    public void OnDestroy() => m_instances.Remove(this);
+    public void Awake() { } // nothing to set up; the mod patches it
     public void Update()
     {
         if (Time.time < m_nextSpawn) return;
@@ -269,7 +250,7 @@ public class SpawnSystem : MonoBehaviour
     {
         foreach (SpawnSystemList list in m_spawnLists)
             foreach (SpawnData critter in list.m_spawners)
-                if (critter.m_enabled && critter.m_prefab != null && CountInZone(critter.m_prefab) < critter.m_maxSpawned &&
+                if (critter.m_prefab != null && CountInZone(critter.m_prefab) < critter.m_maxSpawned &&
                     FindSpawnPoint(critter, out Vector3 point))
                     Spawn(critter, point, false);
     }
@@ -286,9 +267,9 @@ public class SpawnSystem : MonoBehaviour
         for (int attempt = 0; attempt < 10; attempt++)
         {
             point = transform.position + new Vector3(UnityEngine.Random.Range(-ZoneHalf, ZoneHalf), 0f, UnityEngine.Random.Range(-ZoneHalf, ZoneHalf));
-            if (!ZoneSystem.instance.GetGroundHeight(point, out float ground) || (StockGame.BiomeAt(point.x, point.z) & critter.m_biome) == 0) continue;
+            if (!ZoneSystem.instance.GetGroundHeight(point, out float ground)) continue;
             float water = ZoneSystem.instance.m_waterLevel, altitude = ground - water;
-            if (altitude < critter.m_minAltitude || altitude > critter.m_maxAltitude) continue;
+            if (altitude > critter.m_maxAltitude) continue;
             point.y = altitude < 0f ? (ground + water) * 0.5f : ground;
             return true;
         }
@@ -300,7 +281,7 @@ public class SpawnSystem : MonoBehaviour
         int count = UnityEngine.Random.Range(critter.m_groupSizeMin, critter.m_groupSizeMax + 1);
         for (int i = 0; i < count; i++)
         {
-            Vector2 offset = i == 0 ? Vector2.zero : UnityEngine.Random.insideUnitCircle * critter.m_groupRadius;
+            Vector2 offset = i == 0 ? Vector2.zero : UnityEngine.Random.insideUnitCircle * 3f;
             Instantiate(critter.m_prefab, spawnPoint + new Vector3(offset.x, 0f, offset.y), Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
         }
     }

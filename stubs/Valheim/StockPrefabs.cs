@@ -29,8 +29,8 @@ public sealed partial class StockGame
     public ZoneSystem zoneSystem;
     public ZNet net;
     public Transform prefabs;
-    public Mesh m_cube;
-    public Texture2D m_texture;
+    Mesh m_cube;
+    Texture2D m_texture;
     public Sprite m_icon;
 
     public static StockGame Build()
@@ -139,7 +139,6 @@ public sealed partial class StockGame
         GameObject bow = Item("CrossbowArbalest", "Arbalest", ItemType.TwoHandedWeapon, 4f, 1, iron);
         ItemDrop.ItemData.SharedData arbalest = Shared(bow);
         arbalest.m_ammoType = "bolt";
-        arbalest.m_skillType = Skills.SkillType.Crossbows;
         arbalest.m_damages.m_pierce = 110f;
         arbalest.m_useDurability = true;
         Transform attach = Child(bow.transform, "attach", Vector3.zero);
@@ -153,10 +152,10 @@ public sealed partial class StockGame
     void BuildPieces()
     {
         Color wood = new(0.55f, 0.38f, 0.2f), stone = new(0.45f, 0.45f, 0.47f);
-        GameObject workbench = Station(BuildPiece("piece_workbench", "Workbench", "piece", new Vector3(2f, 1f, 1f), wood, null, ("Wood", 10)), "Workbench");
+        GameObject workbench = BuildPiece("piece_workbench", "Workbench", "piece", new Vector3(2f, 1f, 1f), wood, null, ("Wood", 10)).AddComponent<CraftingStation>().gameObject;
         CraftingStation bench = workbench.GetComponent<CraftingStation>();
-        GameObject forge = Station(BuildPiece("forge", "Forge", "piece", new Vector3(1.5f, 1.5f, 1.5f), stone, bench, ("Stone", 4), ("Coal", 4), ("Wood", 10)), "Forge");
-        GameObject cauldron = Station(BuildPiece("piece_cauldron", "Cauldron", "piece", new Vector3(1f, 0.8f, 1f), stone * 0.5f, bench, ("Iron", 10)), "Cauldron");
+        GameObject forge = BuildPiece("forge", "Forge", "piece", new Vector3(1.5f, 1.5f, 1.5f), stone, bench, ("Stone", 4), ("Coal", 4), ("Wood", 10)).AddComponent<CraftingStation>().gameObject;
+        GameObject cauldron = BuildPiece("piece_cauldron", "Cauldron", "piece", new Vector3(1f, 0.8f, 1f), stone * 0.5f, bench, ("Iron", 10)).AddComponent<CraftingStation>().gameObject;
         cauldron.GetComponent<CraftingStation>().m_craftRequireFire = true;
         GameObject pole = BuildPiece("wood_pole", "Wood pole", "piece", new Vector3(0.2f, 2f, 0.2f), wood, bench, ("Wood", 1));
         pole.GetComponent<Piece>().m_category = Piece.PieceCategory.BuildingWorkbench;
@@ -303,7 +302,7 @@ public sealed partial class StockGame
         prefabs.Find(name)?.GetComponent<PieceTable>() ?? Prefab(name, "Default", typeof(PieceTable)).GetComponent<PieceTable>();
 
     Piece.Requirement Need(string item, int amount) =>
-        new() { m_resItem = objectDB.GetItemPrefab(item).GetComponent<ItemDrop>(), m_amount = amount, m_recover = true };
+        new() { m_resItem = objectDB.GetItemPrefab(item).GetComponent<ItemDrop>(), m_amount = amount };
 
     DropTable Drops(string item, int min, int max) =>
         new() { m_drops = { new DropTable.DropData { m_item = objectDB.GetItemPrefab(item), m_stackMin = min, m_stackMax = max, m_weight = 1f } } };
@@ -346,12 +345,6 @@ public sealed partial class StockGame
         piece.m_placeEffect = Effect("sfx_build_hammer_wood");
         piece.m_resources = Array.ConvertAll(cost, need => Need(need.item, need.amount));
         return go;
-    }
-
-    static GameObject Station(GameObject piece, string name)
-    {
-        piece.AddComponent<CraftingStation>().m_name = name;
-        return piece;
     }
 
     GameObject Forage(string name, string item, float respawnMinutes, bool hideWhenPicked)

@@ -18,10 +18,10 @@ using UnityEngine;
 /// </summary>
 public sealed partial class StockGame
 {
-    public const float WaterLevel = 30f;
+    const float WaterLevel = 30f;
     static readonly float[] ProfileZ = { 16f, 26f, 30f, 36f, 42f, 50f, 58f };
     static readonly float[] ProfileY = { 33f, 30f, 29.6f, 26f, 26f, 30f, 33f };
-    public Transform world;
+    Transform world;
 
     public static float GroundHeight(float x, float z)
     {
@@ -34,7 +34,7 @@ public sealed partial class StockGame
 
     public static Heightmap.Biome BiomeAt(float x, float z) => x < 0f ? Heightmap.Biome.Meadows : Heightmap.Biome.BlackForest;
 
-    public void BuildWorld()
+    void BuildWorld()
     {
         world = new GameObject("World").transform;
         for (int i = -1; i <= 1; i++)
@@ -58,7 +58,7 @@ public sealed partial class StockGame
             if (prefab != null && prefab.GetComponent<Fish>() != null)
                 fishList.m_spawners.Add(new SpawnSystem.SpawnData
                 {
-                    m_name = prefab.name, m_prefab = prefab, m_maxSpawned = 3, m_groupSizeMin = 1, m_groupSizeMax = 2, m_maxAltitude = -1f,
+                    m_prefab = prefab, m_maxSpawned = 3, m_groupSizeMin = 1, m_groupSizeMax = 2, m_maxAltitude = -1f,
                 });
         GameObject zoneCtrl = new("_ZoneCtrl");
         zoneCtrl.transform.SetParent(templates.transform, false);
@@ -67,7 +67,7 @@ public sealed partial class StockGame
         net.gameObject.AddComponent<Game>();
     }
 
-    public void AddWater(string name, float centerZ, float bottom, float top, float width)
+    void AddWater(string name, float centerZ, float bottom, float top, float width)
     {
         GameObject water = new(name) { layer = LayerMask.NameToLayer("WaterVolume") };
         water.transform.SetParent(world, false);

@@ -17,10 +17,10 @@ public static class StringExtensionMethods
 
 public static class Utils
 {
-    public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
     /// <summary>"Rock_4(Clone)" and "Rock_4 (2)" both give "Rock_4".</summary>
-    public static string GetPrefabName(string name)
+    public static string GetPrefabName(GameObject gameObject)
     {
+        string name = gameObject.name;
         int end = name.IndexOfAny(new[] { '(', ' ' });
         return end < 0 ? name : name.Substring(0, end);
     }
@@ -30,7 +30,7 @@ public static class Utils
 public class Localization
 {
     public static readonly Localization instance = new();
-    public readonly Dictionary<string, string> m_keys = new()
+    readonly Dictionary<string, string> m_keys = new()
     {
         ["Use"] = "E", ["Block"] = "Mouse 2", ["SecondaryAttack"] = "Mouse 3",
     };
@@ -41,13 +41,13 @@ public class Localization
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center }
 }
 
 /// <summary>Keys held down; the host presses and releases them with SetKey.</summary>
 public static class ZInput
 {
-    public static readonly HashSet<KeyCode> s_held = new();
+    static readonly HashSet<KeyCode> s_held = new();
     public static bool GetKey(KeyCode key) => s_held.Contains(key);
     public static void SetKey(KeyCode key, bool held) { if (held) s_held.Add(key); else s_held.Remove(key); }
 }
@@ -68,7 +68,6 @@ public class EffectList
     public class EffectData
     {
         public GameObject m_prefab;
-        public bool m_enabled = true;
     }
 
     public EffectData[] m_effectPrabs = new EffectData[0];
@@ -79,7 +78,7 @@ public class EffectList
         List<GameObject> made = new();
         foreach (EffectData effect in m_effectPrabs)
         {
-            if (effect == null || !effect.m_enabled || effect.m_prefab == null) continue;
+            if (effect?.m_prefab == null) continue;
             GameObject go = UnityEngine.Object.Instantiate(effect.m_prefab, basePos, baseRot, baseParent);
             go.transform.localScale *= scale;
             made.Add(go);

@@ -39,11 +39,7 @@ public class ZoneSystem : MonoBehaviour
 public class Heightmap : MonoBehaviour
 {
     [Flags]
-    public enum Biome
-    {
-        None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64,
-        Ocean = 256, Mistlands = 512, All = Meadows | Swamp | Mountain | BlackForest | Plains | AshLands | DeepNorth | Ocean | Mistlands,
-    }
+    public enum Biome { Meadows = 1, Mountain = 4, BlackForest = 8, AshLands = 32, DeepNorth = 64 }
 
     public static readonly List<Heightmap> s_heightmaps = new();
     public static Color m_paintMaskDirt = new(1f, 0f, 0f, 1f);
@@ -53,16 +49,15 @@ public class Heightmap : MonoBehaviour
     public int m_width = 64;
     public float m_scale = 1f;
     [NonSerialized] public TerrainComp m_terrainCompiler;
-    [NonSerialized] public TerrainCollider m_collider;
 
     public void Awake()
     {
         s_heightmaps.Add(this);
         gameObject.layer = LayerMask.NameToLayer("terrain");
-        m_collider = gameObject.AddComponent<TerrainCollider>();
+        TerrainCollider collider = gameObject.AddComponent<TerrainCollider>();
         float size = m_width * m_scale;
-        m_collider.area = new Bounds(transform.position, new Vector3(size, 2000f, size));
-        m_collider.heightAt = (x, z) => GetWorldHeight(new Vector3(x, 0f, z), out float height) ? height : float.NaN;
+        collider.area = new Bounds(transform.position, new Vector3(size, 2000f, size));
+        collider.heightAt = (x, z) => GetWorldHeight(new Vector3(x, 0f, z), out float height) ? height : float.NaN;
     }
     public void OnDestroy() => s_heightmaps.Remove(this);
 
@@ -167,7 +162,7 @@ public class TerrainComp : MonoBehaviour
         m_paintMask = new Color[count];
         Array.Fill(m_paintMask, Heightmap.m_paintMaskNothing);
     }
-    public bool IsOwner() => m_nview != null && m_nview.IsOwner();
+    public bool IsOwner() => m_nview.Owned();
     public float GetDelta(int index) => m_modifiedHeight[index] ? m_levelDelta[index] + m_smoothDelta[index] : 0f;
 
     /// <summary>Levels, raises and paints the vertices within the operation's radii.</summary>
@@ -189,14 +184,13 @@ public class TerrainComp : MonoBehaviour
                 m_levelDelta[i] += settings.m_raiseDelta;
                 m_modifiedHeight[i] = true;
             }
-            if (settings.m_paintCleared && distance <= settings.m_paintRadius && settings.m_paintType != TerrainModifier.PaintType.ClearVegetation)
+            if (settings.m_paintCleared && distance <= settings.m_paintRadius)
             {
                 m_paintMask[i] = settings.m_paintType switch
                 {
                     TerrainModifier.PaintType.Dirt => Heightmap.m_paintMaskDirt,
                     TerrainModifier.PaintType.Cultivate => Heightmap.m_paintMaskCultivated,
-                    TerrainModifier.PaintType.Paved => Heightmap.m_paintMaskPaved,
-                    _ => Heightmap.m_paintMaskNothing,
+                    _ => Heightmap.m_paintMaskPaved,
                 };
                 m_modifiedPaint[i] = true;
             }
@@ -231,7 +225,7 @@ public class TerrainComp : MonoBehaviour
 
 public class TerrainModifier : MonoBehaviour
 {
-    public enum PaintType { Dirt, Cultivate, Paved, Reset, ClearVegetation }
+    public enum PaintType { Dirt, Cultivate, Paved }
 }
 
 /// <summary>A placed terrain tool stroke: applies itself to the terrain around it, plays its
@@ -275,13 +269,12 @@ public class ClutterSystem : MonoBehaviour
 public class Location : MonoBehaviour
 {
     public static readonly List<Location> s_allLocations = new();
-    public bool m_noBuild = true;
     public float m_exteriorRadius = 20f;
 
     public void Awake() => s_allLocations.Add(this);
     public void OnDestroy() => s_allLocations.Remove(this);
     public static bool IsInsideNoBuildLocation(Vector3 point) =>
-        s_allLocations.Exists(location => location.m_noBuild && Utils.DistanceXZ(location.transform.position, point) < location.m_exteriorRadius);
+        s_allLocations.Exists(location => Utils.DistanceXZ(location.transform.position, point) < location.m_exteriorRadius);
 }
 
 /// <summary>A ward: while enabled, only its creator and the players it permits may work inside its radius.</summary>
@@ -297,7 +290,7 @@ public class PrivateArea : MonoBehaviour
         m_allAreas.Add(this);
     }
     public void OnDestroy() => m_allAreas.Remove(this);
-    public bool IsEnabled() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_enabled);
+    public bool IsEnabled() => m_nview.Valid() && m_nview.GetZDO().GetBool(ZDOVars.s_enabled);
     public void SetEnabled(bool enabled) => m_nview.GetZDO().Set(ZDOVars.s_enabled, enabled);
     public void AddPermitted(long playerID)
     {

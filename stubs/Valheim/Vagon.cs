@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Vagon : MonoBehaviour, Hoverable, Interactable
+public class Vagon : MonoBehaviour, Interactable
 {
     [Serializable]
     public class LoadData
@@ -37,29 +37,27 @@ public class Vagon : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-
     public void AttachTo(GameObject go)
     {
         if (IsAttached()) Detach();
         m_attachedObject = go;
-        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) m_nview.GetZDO().SetOwner(ZDOMan.GetSessionID());
+        if (m_nview.Valid()) m_nview.GetZDO().SetOwner(ZDOMan.GetSessionID());
     }
 
     public void Detach() => m_attachedObject = null;
     public bool IsAttached(Character character) => character != null && m_attachedObject == character.gameObject;
     public bool IsAttached() => m_attachedObject != null;
     public string GetHoverText() => m_name + "\n[$KEY_Use] " + (IsAttached() ? "Detach" : "Attach");
-    public string GetHoverName() => m_name;
 
     public void SetMass(float mass)
     {
         if (m_body != null) m_body.mass = mass;
     }
 
+    // Shows the load, weighs the cargo and, when hitched, follows the puller over the ground.
     public void FixedUpdate()
     {
-        if (m_nview == null || !m_nview.IsValid()) return;
+        if (!m_nview.Valid()) return;
         if (m_container != null && m_container.GetInventory() != null)
         {
             Inventory cargo = m_container.GetInventory();
