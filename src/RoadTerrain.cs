@@ -340,9 +340,9 @@ public sealed class RoadWork : MonoBehaviour {
         RoadTerrain.Section section = new RoadTerrain.Section(center, heading, paving);
         List<ZNetView> compilers = RoadTerrain.FindCompilers(section, driver.GetPlayerID());
         if (compilers.Count > 0) {
-            // Take the stone before sending, so a refused stroke can hand it back.
+            // A stone road takes its stone before sending, so a refused stroke can hand it back.
             Inventory hopperItems = hopper == null ? null : hopper.GetInventory();
-            ItemDrop.ItemData possibleStone = hopperItems?.GetItem("Stone", -1, true);
+            ItemDrop.ItemData possibleStone = paving ? hopperItems?.GetItem("Stone", -1, true) : null;
             if (paving && possibleStone == null) {
                 if (Time.time >= noticeAfter) {
                     // The missing-stone notice repeats at most every 4 seconds.

@@ -23,7 +23,7 @@ internal static class StonePotArt {
         System.Collections.Generic.List<Vector3> vertices = new System.Collections.Generic.List<Vector3>();
         System.Collections.Generic.List<Vector2> uv = new System.Collections.Generic.List<Vector2>();
         System.Collections.Generic.List<int> faces = new System.Collections.Generic.List<int>();
-        void AddPoint(int side, int band) {
+        void AddPoint(int side, int band, int edge = 0) {
             (float radius, float height) point = profile[band];
             // The sine arguments use the angle in degrees, and both AddPoint and Direction use
             // them the same way. The seam factor stays within 0.968 to 1.032.
@@ -34,9 +34,9 @@ internal static class StonePotArt {
             // Only bands 3 to 7 get the vertical wobble, at most ±0.019.
             float shoulder = band >= 3 && band <= 7 ? 0.019f * Mathf.Sin(angle * 0.16f + band * 0.24f) : 0f;
             vertices.Add(direction * (point.radius * seam) + Vector3.up * (point.height + shoulder));
-            // u repeats every 6 sides and v spans all bands, both mapped into the stone atlas
-            // region.
-            uv.Add(stone.region.min + Vector2.Scale(new Vector2(side % 6 / 5f, (float)band / (profile.Length - 1)), stone.region.size));
+            // u repeats every 6 sides, a quad's far edge (edge 1) ending its strip at 1 rather than
+            // wrapping to 0, and v spans all bands, both mapped into the stone atlas region.
+            uv.Add(stone.region.min + Vector2.Scale(new Vector2(((side - edge) % 6 + edge) / 6f, (float)band / (profile.Length - 1)), stone.region.size));
         }
         void Close(int side, float radius, float height, bool inner) {
             int first = vertices.Count;
@@ -61,9 +61,9 @@ internal static class StonePotArt {
                 // facets stay visible.
                 int first = vertices.Count;
                 AddPoint(side, band);
-                AddPoint(side + 1, band);
+                AddPoint(side + 1, band, 1);
                 AddPoint(side, band + 1);
-                AddPoint(side + 1, band + 1);
+                AddPoint(side + 1, band + 1, 1);
                 faces.AddRange(new[] { first, first + 1, first + 2, first + 2, first + 1, first + 3 });
             }
             // End discs close the outer base and the inner bottom.

@@ -143,6 +143,10 @@ public class RegistrationTests
         Assert.Equal("Stone Pot (Crafting) at piece_workbench: 12 Stone, 4 Wood", Listing(pot));
         CraftingStation station = pot.GetComponent<CraftingStation>();
         Assert.Equal((true, false), (station.m_craftRequireFire, station.m_craftRequireRoof));
+        // Each wall quad's far edge (a side's 10 quads, then 6 disc vertices) lies further along u: no strip mirrors back.
+        Mesh art = pot.GetComponentsInChildren<MeshFilter>(true).Single(f => f.sharedMesh?.name == "Hollow carved stone pot").sharedMesh;
+        var uv = (System.Collections.Generic.List<Vector2>)typeof(Mesh).GetField("m_uv", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(art);
+        Assert.All(Enumerable.Range(0, 180).Select(quad => quad / 10 * 46 + quad % 10 * 4), first => Assert.True(uv[first + 1].x > uv[first].x));
 
         var dishes = Game.objectDB.m_recipes.Where(r => r.m_craftingStation.name == "piece_cauldron").ToList();
         Assert.Equal((20, 20), (dishes.Count, dishes.Select(r => r.m_item).Distinct().Count()));
