@@ -12,7 +12,7 @@ using UnityEngine;
 /// </summary>
 internal sealed class CanoeWater : MonoBehaviour
 {
-  private const float MissingWater = -900f;
+  internal const float MissingWater = -900f;
   private Rigidbody body = null!;
   private Ship ship = null!;
   private ZNetView view = null!;

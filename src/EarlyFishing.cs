@@ -199,7 +199,6 @@ internal static class EarlyFishing
     {
         if (Utils.GetPrefabName(__instance.gameObject) != CanoeId)
             return;
-        var speed = ___m_speed;
-        if (speed == Ship.Speed.Half || speed == Ship.Speed.Full) ___m_speed = Ship.Speed.Slow;
+        if (___m_speed == Ship.Speed.Half || ___m_speed == Ship.Speed.Full) ___m_speed = Ship.Speed.Slow;
     }
 }

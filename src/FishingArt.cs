@@ -66,9 +66,9 @@ internal static class FishingArt
 
         foreach (var collider in root.GetComponentsInChildren<BoxCollider>(true))
             if (!collider.isTrigger) collider.enabled = false;
-        var capsule = root.AddComponent<BoxCollider>();
-        capsule.center = new Vector3(0f, 0.41f, -0.14f);
-        capsule.size = new Vector3(0.43f, 0.85f, 0.72f);
+        var box = root.AddComponent<BoxCollider>();
+        box.center = new Vector3(0f, 0.41f, -0.14f);
+        box.size = new Vector3(0.43f, 0.85f, 0.72f);
     }
 
     internal static void Stake(ObjectDB db, GameObject root)
@@ -88,9 +88,9 @@ internal static class FishingArt
         model.Commit();
         foreach (var collider in root.GetComponentsInChildren<BoxCollider>(true))
             if (!collider.isTrigger) collider.enabled = false;
-        var capsule = root.AddComponent<BoxCollider>();
-        capsule.center = new Vector3(0f, 0.46f, 0f);
-        capsule.size = new Vector3(0.36f, 0.94f, 0.27f);
+        var box = root.AddComponent<BoxCollider>();
+        box.center = new Vector3(0f, 0.46f, 0f);
+        box.size = new Vector3(0.36f, 0.94f, 0.27f);
     }
 
     internal static void Net(ObjectDB db, Transform controls)

@@ -182,7 +182,7 @@ public sealed class FishingGear : MonoBehaviour, Hoverable, Interactable
             // Silently ignored if this stake is already linked, the target is not a trotline
             // stake, or the player is more than 5 m from the target.
             if (!string.IsNullOrEmpty(endpoint) || other == null ||
-                other.GetPrefab() != "solrenia_fishing_trotline_stake".GetStableHashCode() ||
+                other.GetPrefab() != EarlyFishing.StakeId.GetStableHashCode() ||
                 (other.GetPosition() - playerZdo.GetPosition()).sqrMagnitude > 25f) return;
             var key = other.GetString(StakeKey);
             if (string.IsNullOrEmpty(key))
@@ -203,8 +203,8 @@ public sealed class FishingGear : MonoBehaviour, Hoverable, Interactable
         }
         if ((point - playerZdo.GetPosition()).sqrMagnitude > 25f) return;
         // Resolves only while the other stake is loaded on the owner.
-        var ZDO = FindStake(endpoint);
-        if (!boat && ZDO == null)
+        var linked = FindStake(endpoint);
+        if (!boat && linked == null)
         {
             Send(sender,
                 "The other stake is unavailable. If it was removed, untie the line and set it again.");
@@ -222,7 +222,7 @@ public sealed class FishingGear : MonoBehaviour, Hoverable, Interactable
             return;
         }
         // Takes up to 4 fish within 3.7 m of the segment between the stakes.
-        var haul = FindCatch(point, ZDO.GetPosition(), 3.7f, 4);
+        var haul = FindCatch(point, linked.GetPosition(), 3.7f, 4);
         // The line rearms at once and keeps soaking. Nets and rods instead reset to idle after a
         // haul.
         SetReady(data, now + 55d);
@@ -234,7 +234,7 @@ public sealed class FishingGear : MonoBehaviour, Hoverable, Interactable
     /// It matches the x of NetUpper.
     /// </summary>
     private Vector3 NetPoint =>
-        base.transform.position -
+        transform.position -
         Vector3.ProjectOnPlane(ship.transform.right, Vector3.up).normalized * 2.25f;
 
     private void UseNet(long sender, ZDO data, double now, bool stow)
@@ -346,8 +346,8 @@ public sealed class FishingGear : MonoBehaviour, Hoverable, Interactable
         foreach (var stake in Stakes)
         {
             if (stake.view == null || !stake.view.IsValid()) continue;
-            var ZDO = stake.view.GetZDO();
-            if (ZDO != null && ZDO.GetString(StakeKey) == key) return ZDO;
+            var zdo = stake.view.GetZDO();
+            if (zdo != null && zdo.GetString(StakeKey) == key) return zdo;
         }
         return null;
     }
@@ -380,8 +380,8 @@ public sealed class FishingGear : MonoBehaviour, Hoverable, Interactable
             var p = fish.transform.position; p.y = 0f;
             // Gives the fraction along the segment, clamped to its ends. When a equals b the span
             // is zero: the Max prevents dividing by zero and the test becomes a circle around a.
-            var distance = Mathf.Clamp01(Vector3.Dot(p - a, span) / Mathf.Max(.01f, span.sqrMagnitude));
-            if ((p - (a + distance * span)).sqrMagnitude > radius * radius) continue;
+            var fraction = Mathf.Clamp01(Vector3.Dot(p - a, span) / Mathf.Max(.01f, span.sqrMagnitude));
+            if ((p - (a + fraction * span)).sqrMagnitude > radius * radius) continue;
             var zdoid = fish.GetZDOID();
             if (zdoid != ZDOID.None) catches.Add(zdoid);
             // Which fish are taken past the limit depends on the order of Fish.Instances.
@@ -452,7 +452,7 @@ public sealed class FishingGear : MonoBehaviour, Hoverable, Interactable
         {
             if (ropeMaterial == null)
                 ropeMaterial = ItemModel.NativeSurface(ObjectDB.instance, "leather").Item1;
-            var ropeRoot = WagonModel.Child(base.transform, "Fishing line", Vector3.zero);
+            var ropeRoot = WagonModel.Child(transform, "Fishing line", Vector3.zero);
             rope = ropeRoot.gameObject.AddComponent<LineRenderer>();
             rope.sharedMaterial = ropeMaterial;
             rope.positionCount = points.Length; rope.widthMultiplier = rod ? .016f : .038f;
@@ -465,7 +465,7 @@ public sealed class FishingGear : MonoBehaviour, Hoverable, Interactable
         {
             var level = boat ? CanoeWater.Surface(b) : Floating.GetLiquidLevel(b, 1f);
             // A level at or below -900 is treated as no water, and b keeps its height.
-            if (level > -900f) b.y = level;
+            if (level > CanoeWater.MissingWater) b.y = level;
         }
         if (net != null)
         {

@@ -20,10 +20,10 @@ namespace Solrenia.AlriRio
 			enabled = config.Bind("Fishing", "FishSchools",
 				LegacyGunnrConfig.Default("Fishing", "FishSchools", true),
 				"Give naturally spawning fish up to four swimming followers, with mostly small fish and occasional larger ones.");
-			harmony.Patch(AccessTools.Method(typeof(SpawnSystem), "Spawn"), ce(nameof(BeginSpawn)), ce(nameof(CompleteSpawn)), null, ce(nameof(RestoreSpawn)));
-			harmony.Patch(AccessTools.Method(typeof(Fish), "Awake"), null, ce(nameof(NoteSpawn)));
-			harmony.Patch(AccessTools.Method(typeof(Fish), "RandomizeWaypoint"), null, ce(nameof(Follow)));
-			harmony.Patch(AccessTools.Method(typeof(SpawnSystem), "Awake"), null, ce(nameof(FishPopulation)));
+			harmony.Patch(AccessTools.Method(typeof(SpawnSystem), "Spawn"), Hook(nameof(BeginSpawn)), Hook(nameof(CompleteSpawn)), null, Hook(nameof(RestoreSpawn)));
+			harmony.Patch(AccessTools.Method(typeof(Fish), "Awake"), null, Hook(nameof(NoteSpawn)));
+			harmony.Patch(AccessTools.Method(typeof(Fish), "RandomizeWaypoint"), null, Hook(nameof(Follow)));
+			harmony.Patch(AccessTools.Method(typeof(SpawnSystem), "Awake"), null, Hook(nameof(FishPopulation)));
 		}
 
 		private static void FishPopulation(SpawnSystem __instance)
@@ -137,11 +137,11 @@ namespace Solrenia.AlriRio
 			Transform leader = FindLeader(data.GetString(School), __instance.transform.position);
 			if (leader == null) return;
 
-			Vector3 at = leader.transform.position;
+			Vector3 at = leader.position;
 			// Positions 1 and 2 sit 0.95 to the sides and 0.25 ahead, while 3 and 4 sit 1.35 to
 			// the sides and 1.1 behind. Odd positions go right, even ones left.
 			float side = (position % 2 == 0 ? -1f : 1f) * (position == 1 || position == 2 ? 0.95f : 1.35f);
-			Vector3 place = at + leader.transform.forward * (position == 1 || position == 2 ? 0.25f : -1.1f) + leader.transform.right * side;
+			Vector3 place = at + leader.forward * (position == 1 || position == 2 ? 0.25f : -1.1f) + leader.right * side;
 			float surface;
 			float floor;
 			if (!WaterDepth(place, out surface, out floor)) return;
@@ -173,11 +173,11 @@ namespace Solrenia.AlriRio
 
 		internal static bool WaterDepth(Vector3 point, out float surface, out float floor)
 		{
-			surface = Floating.GetLiquidLevel(point, 1f, global::LiquidType.Water);
+			surface = Floating.GetLiquidLevel(point, 1f, LiquidType.Water);
 			// A liquid level at or below -900 is treated as no water.
-			return ZoneSystem.instance.GetGroundHeight(point, out floor) && surface > -900f;
+			return ZoneSystem.instance.GetGroundHeight(point, out floor) && surface > CanoeWater.MissingWater;
 		}
 
-		internal static HarmonyMethod ce(string name) { return new HarmonyMethod(typeof(FishingSchools), name); }
+		internal static HarmonyMethod Hook(string name) { return new HarmonyMethod(typeof(FishingSchools), name); }
 	}
 }
