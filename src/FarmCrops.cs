@@ -83,7 +83,7 @@ internal static class FarmCrops
                 // TryAdd keeps the first plant found for a seed item. FieldCrops still gains every
                 // grown variant.
                 PlantBySeed.TryAdd(need.m_resItem.gameObject.name, (plant, need.m_amount));
-                FieldCrops.Add((grown.name).GetStableHashCode());
+                FieldCrops.Add(grown.name.GetStableHashCode());
             }
         }
     }
@@ -111,12 +111,12 @@ internal static class FarmCrops
         entries.Sort((a, b) => (a.item.m_gridPos.y * width + a.item.m_gridPos.x)
                                .CompareTo(b.item.m_gridPos.y * width + b.item.m_gridPos.x));
         var lateral = Vector3.Cross(Vector3.up, heading);
-        var failed = SowingResult.NeedsCultivatedSoil;
+        var result = SowingResult.NeedsCultivatedSoil;
         for (int lane = 0; lane < lanes; lane++)
         {
             // Lanes sit 1.8 m apart around the centre. With 3 lanes the offsets are -1.8, 0 and
             // 1.8; with 2 lanes they are -0.9 and 0.9.
-            if (!FarmSoil.TryGround(center + lateral * ((lane - (lanes - 1) * 0.5f) * 1.8f),
+            if (!FarmSoil.TryGround(center + lateral * ((lane - (lanes - 1) * 0.5f) * FarmWagons.RowSpacing),
                 out var ground, out var map) || !map.IsCultivated(ground)) continue;
             var biome = map.GetBiome(ground, 0.02f);
             foreach (var (item, grown, amount) in entries)
@@ -126,7 +126,7 @@ internal static class FarmCrops
                 if (item.m_stack < amount || !hopper.ContainsItem(item)) continue;
                 if (!MatchesClimate(grown, biome, ground))
                 {
-                    if (failed == SowingResult.NeedsCultivatedSoil) failed = SowingResult.WrongBiome;
+                    if (result == SowingResult.NeedsCultivatedSoil) result = SowingResult.WrongBiome;
                     continue;
                 }
                 // A spot is refused if anything lies overhead within 100 m, or if a collider,
@@ -135,14 +135,14 @@ internal static class FarmCrops
                     || Physics.Raycast(ground + Vector3.up * 0.02f, Vector3.up, 100f, roofMask,
                         QueryTriggerInteraction.Ignore)
                     || Physics.CheckSphere(ground, grown.m_growRadius + 0.1f, plantingMask,
-                        QueryTriggerInteraction.Collide)) { if (failed != SowingResult.Planted) failed = SowingResult.Obstructed; continue; }
+                        QueryTriggerInteraction.Collide)) { if (result != SowingResult.Planted) result = SowingResult.Obstructed; continue; }
                 PlantCrop(driver, grown, ground);
                 hopper.RemoveItem(item, amount);
-                failed = SowingResult.Planted;
+                result = SowingResult.Planted;
                 break;
             }
         }
-        return failed;
+        return result;
     }
 
     static bool MatchesClimate(Plant plant, Heightmap.Biome biome, Vector3 ground)

@@ -118,13 +118,12 @@ internal static class FarmSoil
         if (driver == null || driver.GetOwner() != sender
             || driver.GetPrefab() != "Player".GetStableHashCode()
             || (driver.GetPosition() - center).sqrMagnitude > 12f * 12f) return;
-        float lengthSquared = heading.sqrMagnitude;
-        if (lengthSquared is <= 0.96f or >= 1.04f
+        if (heading.sqrMagnitude is <= 0.96f or >= 1.04f
             || !FarmWagons.VerifyWorkingWagon(sender, wagon, FarmImplement.Plow, center, out bool narrow)
-            || !ZDOMan.instance.GetZDO(wagon).GetBool("solrenia.alririo.farm.deployed")) return;
+            || !ZDOMan.instance.GetZDO(wagon).GetBool(FarmWagons.DeployedKey)) return;
         // Width is server-derived from the verified wagon, never taken off the wire.
         var section = new RoadTerrain.Section(center, heading.normalized, false,
-            (narrow ? 3 : 6) * 1.8f);
+            (narrow ? FarmWagons.FlintRows : FarmWagons.Rows) * FarmWagons.RowSpacing);
         // The land check uses the player ID stored on the driver's ZDO, not the sender's peer ID.
         if (RoadTerrain.CultivateFarm(map, compiler, section, driver.GetLong(ZDOVars.s_playerID)))
             effects?.Create(center, Quaternion.identity);

@@ -125,7 +125,7 @@ internal static class FarmStoneRake
             || driver.GetPrefab() != "Player".GetStableHashCode()
             || (driver.GetPosition() - position).sqrMagnitude > 10f * 10f
             || !FarmWagons.VerifyWorkingWagon(sender, wagon, FarmImplement.StoneRake, position)
-            || !ZDOMan.instance.GetZDO(wagon).GetBool("solrenia.alririo.farm.deployed")) return false;
+            || !ZDOMan.instance.GetZDO(wagon).GetBool(FarmWagons.DeployedKey)) return false;
         return CanClear(position, driver.GetLong(ZDOVars.s_playerID), loose);
     }
 
@@ -190,16 +190,16 @@ internal static class FarmStoneRake
             if (!___m_nview.IsOwner() || direction.sqrMagnitude is < 0.95f or > 1.05f) return;
             ZDO driver = ZDOMan.instance.GetZDO(character);
             // Only the first qualifying collider is hit; the handler returns after one blow.
-            foreach (Collider field in __instance.GetComponentsInChildren<Collider>())
+            foreach (Collider collider in __instance.GetComponentsInChildren<Collider>())
             {
-                Vector3 point = field.bounds.center;
-                if (!field.enabled || field.isTrigger || !IsSmallRock(__instance, field)
+                Vector3 point = collider.bounds.center;
+                if (!collider.enabled || collider.isTrigger || !IsSmallRock(__instance, collider)
                     || !CanOperate(sender, wagon, driver, point, false)) continue;
                 var hit = new HitData
                 {
                     m_damage = new HitData.DamageTypes { m_pickaxe = 240f },
-                    m_point = field.bounds.ClosestPoint(driver.GetPosition()), m_dir = direction,
-                    m_hitCollider = field, m_toolTier = 2, m_hitType = HitData.HitType.EnemyHit,
+                    m_point = collider.bounds.ClosestPoint(driver.GetPosition()), m_dir = direction,
+                    m_hitCollider = collider, m_toolTier = 2, m_hitType = HitData.HitType.EnemyHit,
                     m_skill = Skills.SkillType.Pickaxes, m_attacker = character,
                 };
                 // Restored in finally so a throw or nested call cannot leave later drops tagged.

@@ -1,5 +1,3 @@
-using BepInEx;
-using HarmonyLib;
 using UnityEngine;
 
 namespace Solrenia.AlriRio
@@ -78,12 +76,12 @@ namespace Solrenia.AlriRio
                     new Vector3(side * HalfSpan, 0.032f, BeamDepth), 0.038f, 0.034f);
                 tool.Box("bronze", side * (HalfSpan + 0.18f), -0.03f, BeamDepth, 0.14f, 0.165f, 0.21f);
             }
-            for (int unit = 0; unit < 6; unit++)
+            for (int unit = 0; unit < FarmWagons.Rows; unit++)
             {
                 // The six units sit at -4.5, -2.7, -0.9, 0.9, 2.7 and 4.5, so the outer ones land
                 // exactly on ±HalfSpan, where the side beams end. Changing the count or pitch
                 // without HalfSpan breaks that.
-                float x = unit * 1.80f - HalfSpan;
+                float x = unit * FarmWagons.RowSpacing - HalfSpan;
                 tool.Box("iron", x, -0.03f, BeamDepth, 0.21f, 0.172f, 0.23f);
                 tool.Cylinder("bronze", x, 0.062f, BeamDepth, 0.036f, 0.025f);
                 // Any other kind keeps the bare bar and mounts with no tool attached.
@@ -158,8 +156,8 @@ namespace Solrenia.AlriRio
                 {
                     // Eight studs 45° apart around the x axis, at radius 0.304, sit on the 0.305
                     // drum surface.
-                    Vector3 out_ = Quaternion.Euler(stud * 45f, 0f, 0f) * Vector3.up * 0.304f;
-                    roller.Box(paving ? "dark" : "wood", center, out_.y, out_.z,
+                    Vector3 point = Quaternion.Euler(stud * 45f, 0f, 0f) * Vector3.up * 0.304f;
+                    roller.Box(paving ? "dark" : "wood", center, point.y, point.z,
                         drumWidth - 0.135f, 0.023f, 0.062f, new Vector3(stud * 45f, 0f, 0f));
                 }
             }
@@ -188,7 +186,7 @@ namespace Solrenia.AlriRio
             }
 
             // Three compact columns sit at -1.8, 0 and 1.8.
-            float half = 1.80f;
+            float half = FarmWagons.RowSpacing;
             tool.Box("rawwood", 0f, 0f, 0.58f, 2 * half + 0.40f, 0.137f, 0.177f);
             for (int side = -1; side <= 1; side += 2)
             {
@@ -198,9 +196,9 @@ namespace Solrenia.AlriRio
                 tool.Beam("leather", new Vector3(x, 0.12f, 0.025f), new Vector3(end, 0.073f, 0.58f), 0.038f, 0.028f);
                 tool.Box("leather", x, 0.075f, 0.57f, 0.062f, 0.03f, 0.24f);
             }
-            for (int col = 0; col < 3; col++)
+            for (int col = 0; col < FarmWagons.FlintRows; col++)
             {
-                float x = col * 1.80f - half;
+                float x = col * FarmWagons.RowSpacing - half;
                 switch (kind)
                 {
                     case FarmImplement.Plow:
@@ -231,14 +229,14 @@ namespace Solrenia.AlriRio
             // The art takes its width from FarmStoneRake.Width, so it tracks the width the rake
             // logic uses.
             float half = FarmStoneRake.Width(compact) * 0.5f;
-            string iron = compact ? "leather" : "bronze";
+            string fitting = compact ? "leather" : "bronze";
             tool.Box("rawwood", 0f, 0.02f, 0.60f, half * 2f, 0.19f, 0.24f);
             tool.Box("wood", 0f, 0.09f, 0.25f, compact ? 1.53f : 1.94f, 0.16f, 0.17f);
             for (int side = -1; side <= 1; side += 2)
             {
                 tool.Beam("wood", new Vector3(side * 0.70f, 0.10f, 0.21f),
                     new Vector3(side * (half - 0.18f), 0.02f, 0.58f), 0.134f, 0.14f);
-                tool.Box(iron, side * (half - 0.14f), 0.02f, 0.60f, 0.15f, 0.2f, 0.26f);
+                tool.Box(fitting, side * (half - 0.14f), 0.02f, 0.60f, 0.15f, 0.2f, 0.26f);
                 tool.Beam("leather", new Vector3(side * 0.650f, 0.28f, 0.10f),
                     new Vector3(side * (half - 0.40f), 0.13f, 0.62f), 0.037f, 0.037f);
             }
@@ -312,58 +310,58 @@ namespace Solrenia.AlriRio
         private static void AddHopper(ObjectDB db, Transform art, bool compact = false)
         {
             string wood = "wood";
-            string iron = compact ? "leather" : "bronze";
-            WagonModel o = new WagonModel(db, art);
-            o.Box("rawwood", 0f, 1.002f, 0.47f, 1.16f, 0.17f, 0.57f);
+            string fitting = compact ? "leather" : "bronze";
+            WagonModel model = new WagonModel(db, art);
+            model.Box("rawwood", 0f, 1.002f, 0.47f, 1.16f, 0.17f, 0.57f);
             for (int side = -1; side <= 1; side += 2)
             {
-                o.Box("finewood", side * BeamDepth, 1.20f, 0.47f, 0.115f, 0.43f, 0.85f, new Vector3(0f, 0f, -side * 16f));
-                o.Box(wood, 0f, 1.21f, 0.47f + side * 0.389f, 1.37f, 0.44f, 0.108f, new Vector3(side * 14f, 0f, 0f));
-                o.Box(wood, side * 0.74f, 1.424f, 0.47f, 0.10f, 0.092f, 0.96f);
+                model.Box("finewood", side * BeamDepth, 1.20f, 0.47f, 0.115f, 0.43f, 0.85f, new Vector3(0f, 0f, -side * 16f));
+                model.Box(wood, 0f, 1.21f, 0.47f + side * 0.389f, 1.37f, 0.44f, 0.108f, new Vector3(side * 14f, 0f, 0f));
+                model.Box(wood, side * 0.74f, 1.424f, 0.47f, 0.10f, 0.092f, 0.96f);
             }
             for (int slat = -3; slat <= 3; slat++)
-                o.Box(slat % 2 == 0 ? wood : "rawwood", slat * 0.198f, 1.47f, 0.47f, 0.196f, 0.07f, 0.94f);
+                model.Box(slat % 2 == 0 ? wood : "rawwood", slat * 0.198f, 1.47f, 0.47f, 0.196f, 0.07f, 0.94f);
             for (int side = -1; side <= 1; side += 2)
             {
-                o.Box(iron, side * 0.48f, 1.513f, 0.47f, 0.078f, 0.028f, 0.94f);
-                o.Box(iron, side * 0.48f, 1.34f, 0.89f, 0.078f, 0.29f, 0.025f);
-                o.Cylinder(compact ? "rawwood" : "iron", side * 0.48f, 1.533f, 0.77f, 0.028f, 0.019f);
+                model.Box(fitting, side * 0.48f, 1.513f, 0.47f, 0.078f, 0.028f, 0.94f);
+                model.Box(fitting, side * 0.48f, 1.34f, 0.89f, 0.078f, 0.29f, 0.025f);
+                model.Cylinder(compact ? "rawwood" : "iron", side * 0.48f, 1.533f, 0.77f, 0.028f, 0.019f);
             }
-            o.Box(iron, 0f, 1.54f, 0.75f, 0.205f, 0.05f, 0.087f);
-            o.Commit();
+            model.Box(fitting, 0f, 1.54f, 0.75f, 0.205f, 0.05f, 0.087f);
+            model.Commit();
         }
 
         private static Transform AddReel(ObjectDB db, Transform fixture, bool compact = false)
         {
             Transform drum = WagonModel.Child(fixture, "Harvest reel", new Vector3(0f, -0.087f, 0.96f));
-            WagonModel o = new WagonModel(db, drum);
-            int blocks = compact ? 3 : 6;
+            WagonModel model = new WagonModel(db, drum);
+            int blocks = compact ? FarmWagons.FlintRows : FarmWagons.Rows;
             // The reel covers the outer unit centres plus 0.785 each side. Full: 5 * 1.80 + 1.57 =
             // 10.57; compact: 2 * 1.80 + 1.57 = 5.17.
-            float reelWidth = (blocks - 1) * 1.80f + 1.57f;
-            o.Bearing(0f, 0f, 0f, 0.073f, reelWidth + 0.11f, compact ? "rawwood" : "iron");
+            float reelWidth = (blocks - 1) * FarmWagons.RowSpacing + 1.57f;
+            model.Bearing(0f, 0f, 0f, 0.073f, reelWidth + 0.11f, compact ? "rawwood" : "iron");
             for (int rim = 0; rim <= blocks; rim++)
             {
                 // This gives blocks + 1 rims, evenly spread from -(reelWidth - 0.11) / 2 to
                 // +(reelWidth - 0.11) / 2. Full size gives ±5.23.
                 float x = (rim - blocks * 0.5f) * (reelWidth - 0.11f) / blocks;
-                o.Bearing(x, 0f, 0f, 0.133f, 0.127f, compact ? "leather" : "bronze");
+                model.Bearing(x, 0f, 0f, 0.133f, 0.127f, compact ? "leather" : "bronze");
                 for (int spoke = 0; spoke < 4; spoke++)
                 {
                     // Four spokes 90° apart, each 0.27 long, at every rim.
-                    Vector3 y = Quaternion.Euler(spoke * 90f, 0f, 0f) * Vector3.up;
-                    o.Beam("wood", new Vector3(x, 0f, 0f), new Vector3(x, 0f, 0f) + y * 0.27f, 0.093f, 0.116f);
+                    Vector3 arm = Quaternion.Euler(spoke * 90f, 0f, 0f) * Vector3.up;
+                    model.Beam("wood", new Vector3(x, 0f, 0f), new Vector3(x, 0f, 0f) + arm * 0.27f, 0.093f, 0.116f);
                 }
             }
             for (int bar = 0; bar < 4; bar++)
             {
                 // A radius of 0.269 puts the bars at the 0.27 spoke tips. The bars turn with their
                 // angle so their flat faces stay tangent.
-                Vector3 y = Quaternion.Euler(bar * 90f, 0f, 0f) * Vector3.up * 0.269f;
-                o.Box(bar % 2 == 0 ? "rawwood" : "wood", 0f, y.y, y.z, reelWidth, 0.069f, 0.092f,
+                Vector3 offset = Quaternion.Euler(bar * 90f, 0f, 0f) * Vector3.up * 0.269f;
+                model.Box(bar % 2 == 0 ? "rawwood" : "wood", 0f, offset.y, offset.z, reelWidth, 0.069f, 0.092f,
                     new Vector3(bar * 90f, 0f, 0f));
             }
-            o.Commit();
+            model.Commit();
             return drum;
         }
     }

@@ -208,12 +208,12 @@ namespace Solrenia.AlriRio
             piece.m_icon = Files.PrefabIcon(host, design.Id, piece.m_icon);
             piece.m_category = Piece.PieceCategory.Crafting;
             piece.m_craftingStation = station;
-            bool roads = design.Implement == FarmImplement.StoneRoad;
+            bool stoneRoad = design.Implement == FarmImplement.StoneRoad;
             piece.m_resources = new[]
             {
                 Cost("Wood", design.Wood),
-                Cost(design.Compact ? "Flint" : roads ? "Iron" : "Bronze", design.ToolMaterial),
-                Cost(design.Compact ? "LeatherScraps" : roads ? "IronNails" : "BronzeNails", design.Fasteners)
+                Cost(design.Compact ? "Flint" : stoneRoad ? "Iron" : "Bronze", design.ToolMaterial),
+                Cost(design.Compact ? "LeatherScraps" : stoneRoad ? "IronNails" : "BronzeNails", design.Fasteners)
             };
             Vagon wagon = prefab.GetComponent<Vagon>();
             wagon.m_name = design.Name;
@@ -221,9 +221,9 @@ namespace Solrenia.AlriRio
             // Hides the stock cart's load visuals.
             foreach (Vagon.LoadData load in wagon.m_loadVis)
                 if (load.m_gameobject != null)
-                    foreach (Renderer meshes in load.m_gameobject
+                    foreach (Renderer renderer in load.m_gameobject
                                  .GetComponentsInChildren<Renderer>(true))
-                        meshes.enabled = false;
+                        renderer.enabled = false;
             // Capacity 0 removes the container. SetEmptyPlowMass then gives these wagons their
             // base mass on Awake.
             if (design.Capacity == 0)
@@ -244,8 +244,8 @@ namespace Solrenia.AlriRio
             FarmWagonArt.Build(db, wagon, design.Implement, design.Compact,
                 out Transform fixture, out Transform reel);
             // Both road wagons get RoadWork; the flag picks the stone road over the dirt one.
-            if (design.Implement == FarmImplement.DirtRoad || roads)
-                prefab.AddComponent<RoadWork>().Configure(roads);
+            if (design.Implement == FarmImplement.DirtRoad || stoneRoad)
+                prefab.AddComponent<RoadWork>().Configure(stoneRoad);
             prefab.AddComponent<FarmWagon>().Configure(design.Implement,
                 design.Compact, fixture, reel);
             return prefab;
@@ -642,7 +642,7 @@ namespace Solrenia.AlriRio
             else if (implement == FarmImplement.Sower)
             {
                 if (Vector3.Dot(travel, heading) < distance * 0.75f) return;
-                workSpacing = 1.8f;
+                workSpacing = FarmWagons.RowSpacing;
             }
             else distance += turn * Mathf.Deg2Rad * width * 0.5f;
             if (distance < 0.003f) return;

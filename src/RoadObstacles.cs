@@ -12,8 +12,7 @@ namespace Solrenia.AlriRio
         internal static void Clear(Vector3 center, Vector3 direction, float width, Player driver)
         {
             Vector3 contactCenter = center;
-            Heightmap ground;
-            if (FarmSoil.TryGround(center, out Vector3 groundedCenter, out ground)) contactCenter = groundedCenter;
+            if (FarmSoil.TryGround(center, out Vector3 groundedCenter, out _)) contactCenter = groundedCenter;
             // The box spans the full width, 2.1 along the path, and from 0.77 below to 2.13 above
             // the grounded centre. Overlaps beyond the 96-slot buffer are dropped.
             int count = Physics.OverlapBoxNonAlloc(contactCenter + Vector3.up * 0.68f, new Vector3(width * 0.5f, 1.45f, 1.05f),
@@ -29,7 +28,7 @@ namespace Solrenia.AlriRio
                 // The object's own position must lie within the path width. It must also sit over
                 // ground where the driver may work terrain.
                 if (Mathf.Abs(Vector3.Dot(position - center, across)) > width * 0.5f ||
-                    !FarmSoil.TryGround(position, out Vector3 _, out ground) ||
+                    !FarmSoil.TryGround(position, out _, out _) ||
                     !FarmSoil.AllowsTerrainWork(position, driver.GetPlayerID(), 0.4f)) continue;
                 HitData hit = new HitData
                 {

@@ -143,7 +143,7 @@ internal static class RoadTerrain {
         // Stone or dirt comes from the verified wagon, not from anything in the packet.
         bool paving = FarmWagons.VerifyWorkingWagon(sender, wagonId, FarmImplement.StoneRoad, point);
         bool surface = paving || FarmWagons.VerifyWorkingWagon(sender, wagonId, FarmImplement.DirtRoad, point);
-        if (surface && data.GetBool("solrenia.alririo.farm.deployed") && driverRecord != null && driverRecord.GetOwner() == sender &&
+        if (surface && data.GetBool(FarmWagons.DeployedKey) && driverRecord != null && driverRecord.GetOwner() == sender &&
             driverRecord.GetPrefab() == "Player".GetStableHashCode() &&
             (driverRecord.GetPosition() - point).sqrMagnitude <= 14f * 14f &&
             forward.sqrMagnitude > 0.96f &&
@@ -206,16 +206,16 @@ internal static class RoadTerrain {
         bool[] changed = compiler == null ? null : Painted(compiler);
         bool[] snow = compiler == null || Snow == null ? null : Snow(compiler);
         Color target = cultivate ? Heightmap.m_paintMaskCultivated : section.Paving ? Heightmap.m_paintMaskPaved : Heightmap.m_paintMaskDirt;
-        // The first output is the column, so vx ranges around y and vy around x.
-        map.WorldToVertexMask(section.Center, out int y, out int x);
+        // The first output is the column, so vx ranges around column and vy around row.
+        map.WorldToVertexMask(section.Center, out int column, out int row);
         // Search window in vertices, e.g. radius 3.46 at scale 1 gives 4 + 1 = 5, clamped to 0
         // through m_width.
         int radius = Mathf.CeilToInt(section.Radius / map.m_scale) + 1;
         int size = map.m_width + 1;
         int half = size / 2;
         bool any = false;
-        for (int vy = Mathf.Max(0, x - radius); vy <= Mathf.Min(map.m_width, x + radius); vy++) {
-            for (int vx = Mathf.Max(0, y - radius); vx <= Mathf.Min(map.m_width, y + radius); vx++) {
+        for (int vy = Mathf.Max(0, row - radius); vy <= Mathf.Min(map.m_width, row + radius); vy++) {
+            for (int vx = Mathf.Max(0, column - radius); vx <= Mathf.Min(map.m_width, column + radius); vx++) {
                 // Row-major with m_width + 1 vertices per row.
                 int index = vy * size + vx;
                 Color current = colors == null ? map.GetPaintMask(vx, vy) : colors[index];
@@ -245,15 +245,15 @@ internal static class RoadTerrain {
         float[] state = Smooth(compiler);
         bool[] changed = Graded(compiler);
         if (state == null || changed == null) return false;
-        bool any = false, outer = gradeHeight.HasValue;
-        map.WorldToVertex(section.Center, out int row, out int column);
+        bool any = false, grading = gradeHeight.HasValue;
+        map.WorldToVertex(section.Center, out int column, out int row);
         int radius = Mathf.CeilToInt(section.Radius / map.m_scale) + 1;
         int size = map.m_width + 1;
-        for (int y = Mathf.Max(0, column - radius); y <= Mathf.Min(map.m_width, column + radius); y++) {
-            for (int x = Mathf.Max(0, row - radius); x <= Mathf.Min(map.m_width, row + radius); x++) {
+        for (int y = Mathf.Max(0, row - radius); y <= Mathf.Min(map.m_width, row + radius); y++) {
+            for (int x = Mathf.Max(0, column - radius); x <= Mathf.Min(map.m_width, column + radius); x++) {
                 Vector3 point = map.transform.position + new Vector3(x - map.m_width / 2, 0f, y - map.m_width / 2) * map.m_scale;
                 if (!section.Contains(point, out float lateral) || !SurfaceAt(map, ref point, player)) continue;
-                if (outer && !FarmSoil.IsFarmBiome(map.GetBiome(point))) continue;
+                if (grading && !FarmSoil.IsFarmBiome(map.GetBiome(point))) continue;
                 float sum = 0f, lowest = float.PositiveInfinity, highest = float.NegativeInfinity;
                 int count = 0;
                 foreach (Vector3 offset in Neighbors) {
@@ -263,17 +263,17 @@ internal static class RoadTerrain {
                     lowest = Mathf.Min(lowest, height); highest = Mathf.Max(highest, height);
                 }
                 // Skips ground near water and slopes steeper than 1.65 (1.9 when grading).
-                if (count != Neighbors.Length || lowest < ZoneSystem.instance.m_waterLevel + 0.15f || highest - lowest > (outer ? 1.9f : 1.65f)) continue;
+                if (count != Neighbors.Length || lowest < ZoneSystem.instance.m_waterLevel + 0.15f || highest - lowest > (grading ? 1.9f : 1.65f)) continue;
                 float target = gradeHeight ?? sum * 0.25f;
                 float difference = target - point.y;
                 // Skips differences too large to level (over 0.9, or 2.2 when grading) and
                 // differences too small to matter (under 0.025).
-                if (Mathf.Abs(difference) > (outer ? 2.2f : 0.9f) || Mathf.Abs(difference) < 0.025f) continue;
+                if (Mathf.Abs(difference) > (grading ? 2.2f : 0.9f) || Mathf.Abs(difference) < 0.025f) continue;
                 // Full strength up to 0.68 inside the edge, fading to zero at the edge, e.g.
                 // lateral 2.16 with half-width 2.5 gives 0.5.
                 float curve = Mathf.Clamp01((section.HalfWidth - lateral) / 0.68f);
                 int index = y * size + x;
-                float limit = outer ? 0.2f : 0.18f;
+                float limit = grading ? 0.2f : 0.18f;
                 // Example: a 0.5 difference gives 0.36, clamped to 0.18, times 0.5 curve, adds
                 // 0.09. The total stays within ±1.
                 float delta = Mathf.Clamp(state[index] + Mathf.Clamp(difference * 0.72f, -limit, limit) * curve, -1f, 1f);
@@ -331,12 +331,12 @@ public sealed class RoadWork : MonoBehaviour {
     private void Awake() {
         view = GetComponent<ZNetView>();
         hopper = GetComponent<Vagon>().m_container;
-        if (view.IsValid()) view.Register<int, ZDOID, bool>(RoadWork.ResultRpc, Receive);
+        if (view.IsValid()) view.Register<int, ZDOID, bool>(ResultRpc, Receive);
     }
 
     internal void Work(Player driver, Vector3 center, Vector3 heading) {
         // TryGround replaces center with the ground point.
-        if (!FarmSoil.TryGround(center, out center, out Heightmap map) || pending.Count >= 16) return;
+        if (!FarmSoil.TryGround(center, out center, out _) || pending.Count >= 16) return;
         RoadTerrain.Section section = new RoadTerrain.Section(center, heading, paving);
         List<ZNetView> compilers = RoadTerrain.FindCompilers(section, driver.GetPlayerID());
         if (compilers.Count > 0) {
