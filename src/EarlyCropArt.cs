@@ -537,7 +537,7 @@ internal static class EarlyCropArt
         int sides = axes.sqrMagnitude > .009f ? 12 : 8;
         int levels = sides == 12 ? 8 : 5;
         var turn = Quaternion.Euler(0, yaw, 0);
-        (Vector3, Vector3, Vector2) Limit(int row, int side)
+        (Vector3, Vector3, Vector2) Vertex(int row, int side)
         {
             float u = side / (float)sides, v = row / (float)levels;
             float latitude = Mathf.PI * (v - .5f), longitude = 2f * Mathf.PI * u;
@@ -558,7 +558,7 @@ internal static class EarlyCropArt
         }
         for (int row = 0; row < levels; row++) for (int side = 0; side < sides; side++)
         {
-            var a = Limit(row, side); var b = Limit(row, side + 1); var c = Limit(row + 1, side); var d = Limit(row + 1, side + 1);
+            var a = Vertex(row, side); var b = Vertex(row, side + 1); var c = Vertex(row + 1, side); var d = Vertex(row + 1, side + 1);
             // At row 0 both a and b sit on the bottom pole, so this triangle would be degenerate.
             // Likewise c and d sit on the top pole in the last row, so only one triangle per quad
             // is kept at each pole.
@@ -732,7 +732,7 @@ internal static class EarlyCropArt
         // A round leek slice: green ring around a pale core.
         void Slice(float x, float z, float radius) => FlatRing(mesh, new Vector3(x, foodY + .013f, z), radius * .67f, radius, LeafGreen, Cream);
         // A wavy flat strip (toast, bacon, leek shaft) between two points.
-        void Stack(float x, float z, float endX, float endZ, float width, int shade, float lift = .009f)
+        void Strip(float x, float z, float endX, float endZ, float width, int shade, float lift = .009f)
         {
             var start = new Vector3(x, foodY + lift, z);
             var end = new Vector3(endX, foodY + lift, endZ);
@@ -751,7 +751,7 @@ internal static class EarlyCropArt
             }
         }
         // A lumpy roast cut: browned flank rising to a coloured top.
-        void Neck(float x, float z, float width, float length, float turn, int shade, float lift)
+        void MeatCut(float x, float z, float width, float length, float turn, int shade, float lift)
         {
             var center = new Vector3(x, foodY + lift, z);
             var rotation = Quaternion.Euler(0, turn, 0);
@@ -810,8 +810,8 @@ internal static class EarlyCropArt
         switch (id)
         {
             case "solrenia_crop_oats_meal":
-                Stack(-.066f, -.1f, .12f, .089f, .019f, Accent, .009f);
-                Stack(-.097f, -.044f, .073f, .116f, .015f, Accent, .009f);
+                Strip(-.066f, -.1f, .12f, .089f, .019f, Accent, .009f);
+                Strip(-.097f, -.044f, .073f, .116f, .015f, Accent, .009f);
                 Scatter(24, Vector2.zero, .128f, new Vector3(.008f, .005f, .014f), Cream);
                 break;
             case "solrenia_crop_radish_meal":
@@ -834,7 +834,7 @@ internal static class EarlyCropArt
                 Ribbon(5, new Vector2(-.029f, .036f), .068f, .052f);
                 break;
             case "solrenia_meal_berry_oats":
-                Stack(-.1f, .051f, .112f, -.063f, .023f, Accent, .009f);
+                Strip(-.1f, .051f, .112f, -.063f, .023f, Accent, .009f);
                 Scatter(8, new Vector2(-.044f, .016f), .066f, new Vector3(.022f, .021f, .021f), Accent, .006f);
                 Scatter(15, new Vector2(.044f, -.026f), .067f, new Vector3(.009f, .006f, .016f), Cream);
                 break;
@@ -846,7 +846,7 @@ internal static class EarlyCropArt
             case "solrenia_meal_neck_cabbage":
                 Ribbon(8, Vector2.zero, .094f, .084f);
                 for (int cut = -1; cut <= 1; cut++)
-                    Neck(cut * .046f, -.012f + cut * .018f, .043f, .077f, 49f, Accent, .028f);
+                    MeatCut(cut * .046f, -.012f + cut * .018f, .043f, .077f, 49f, Accent, .028f);
                 Scatter(3, new Vector2(.03f, -.064f), .055f, new Vector3(.021f, .016f, .029f), RadishRed);
                 break;
             case "solrenia_meal_boar_cabbage":
@@ -856,8 +856,8 @@ internal static class EarlyCropArt
                 break;
             case "solrenia_meal_hunters_gruel":
                 Scatter(15, Vector2.zero, .101f, new Vector3(.013f, .009f, .022f), Cream);
-                Neck(-.048f, .027f, .033f, .081f, 51f, Accent, .019f);
-                Neck(.036f, -.024f, .034f, .067f, 48f, Roast, .02f);
+                MeatCut(-.048f, .027f, .033f, .081f, 51f, Accent, .019f);
+                MeatCut(.036f, -.024f, .034f, .067f, 48f, Roast, .02f);
                 Scatter(4, new Vector2(.05f, .048f), .044f, new Vector3(.02f, .014f, .025f), RadishRed);
                 break;
             case "solrenia_meal_pea_leek":
@@ -867,8 +867,8 @@ internal static class EarlyCropArt
                 Slice(-.04f, .053f, .027f);
                 break;
             case "solrenia_meal_blueberry_oats":
-                Stack(-.124f, -.047f, .116f, .035f, .027f, Accent, .009f);
-                Stack(-.086f, .072f, .084f, -.069f, .016f, Cream, .009f);
+                Strip(-.124f, -.047f, .116f, .035f, .027f, Accent, .009f);
+                Strip(-.086f, .072f, .084f, -.069f, .016f, Cream, .009f);
                 Scatter(11, new Vector2(.018f, -.02f), .075f, new Vector3(.021f, .019f, .022f), Accent, .007f);
                 break;
             case "solrenia_meal_forest_pottage":
@@ -877,10 +877,10 @@ internal static class EarlyCropArt
                 Slice(.065f, -.039f, .024f);
                 break;
             case "solrenia_meal_venison_peas":
-                Neck(-.019f, .021f, .067f, .116f, 61f, Accent, .035f);
-                Neck(-.055f, -.043f, .051f, .08f, 70f, Roast, .022f);
+                MeatCut(-.019f, .021f, .067f, .116f, 61f, Accent, .035f);
+                MeatCut(-.055f, -.043f, .051f, .08f, 70f, Roast, .022f);
                 for (int strip = 0; strip < 3; strip++)
-                    Stack(-.066f + .033f * strip, -.012f - strip * .012f, -.039f + .033f * strip, .06f - strip * .012f, .0038f, Roast, .06f);
+                    Strip(-.066f + .033f * strip, -.012f - strip * .012f, -.039f + .033f * strip, .06f - strip * .012f, .0038f, Roast, .06f);
                 Scatter(16, new Vector2(.078f, -.05f), .058f, new Vector3(.012f, .012f, .014f), PeaGreen);
                 Scatter(7, new Vector2(-.106f, -.053f), .061f, new Vector3(.017f, .016f, .025f), RadishRed);
                 break;
@@ -912,16 +912,16 @@ internal static class EarlyCropArt
                     Ellipsoid(mesh, placement, new Vector3(.017f, .014f, .027f), Base, angle + 37f);
                 }
                 for (int band = -1; band <= 1; band++)
-                    Stack(band * .044f - .016f, -.044f, band * .044f + .016f, .034f, .007f, Roast, .095f - (band == 0 ? 0f : .004f));
+                    Strip(band * .044f - .016f, -.044f, band * .044f + .016f, .034f, .007f, Roast, .095f - (band == 0 ? 0f : .004f));
                 break;
             case "solrenia_meal_hare_cabbage":
                 Ribbon(7, new Vector2(-.038f, .015f), .076f, .087f);
-                Neck(.02f, .005f, .069f, .109f, 57f, Accent, .047f);
-                Neck(.092f, .042f, .04f, .079f, 72f, Roast, .029f);
-                Neck(-.074f, .011f, .039f, .075f, 38f, Accent, .024f);
+                MeatCut(.02f, .005f, .069f, .109f, 57f, Accent, .047f);
+                MeatCut(.092f, .042f, .04f, .079f, 72f, Roast, .029f);
+                MeatCut(-.074f, .011f, .039f, .075f, 38f, Accent, .024f);
                 Mushrooms(5, new Vector2(.085f, -.062f), .065f, Carrot);
                 for (int strip = 0; strip < 3; strip++)
-                    Stack(-.027f + strip * .031f, -.043f - strip * .009f, .006f + strip * .031f, .034f - strip * .01f, .005f, Roast, .07f);
+                    Strip(-.027f + strip * .031f, -.043f - strip * .009f, .006f + strip * .031f, .034f - strip * .01f, .005f, Roast, .07f);
                 break;
             case "solrenia_meal_neck_sausage":
                 Sausage(-.043f, .016f, 61f, .11f, .017f, Accent);

@@ -69,7 +69,7 @@ internal static class EarlyCrops
 
         // This picks a material whose shader differs from the crop material's and that has _Color
         // and _MainTex. It may be null if none of these items supplies one.
-        Material lavaMaterial = new[]
+        Material foodMaterial = new[]
         {
             db.GetItemPrefab("DeerStew"), db.GetItemPrefab("CookedMeat"), db.GetItemPrefab("Iron")
         }
@@ -78,7 +78,7 @@ internal static class EarlyCrops
             .SelectMany(renderer => renderer.sharedMaterials)
             .FirstOrDefault(material => material != null && material.shader != cropMaterial.shader &&
                 material.HasProperty("_Color") && material.HasProperty("_MainTex"));
-        EarlyCropArt.UseCropMaterials(cropMaterial, lavaMaterial);
+        EarlyCropArt.UseCropMaterials(cropMaterial, foodMaterial);
 
         if (prefabs == null)
         {
@@ -111,12 +111,12 @@ internal static class EarlyCrops
         }
         if (itemsAdded)
             ItemRegistration.Refresh(db);
-        PieceTable workbenchMenu = db.GetItemPrefab("Hammer")?.GetComponent<ItemDrop>()?
+        PieceTable hammerMenu = db.GetItemPrefab("Hammer")?.GetComponent<ItemDrop>()?
             .m_itemData.m_shared.m_buildPieces;
-        if (workbenchMenu != null)
+        if (hammerMenu != null)
         {
-            PrimitiveCooking.Register(db, scene, workbenchMenu.m_pieces, host);
-            PrimitiveCooking.RegisterMeals(db, scene, workbenchMenu.m_pieces, nativeFood, host);
+            PrimitiveCooking.Register(db, scene, hammerMenu.m_pieces, host);
+            PrimitiveCooking.RegisterMeals(db, scene, hammerMenu.m_pieces, nativeFood, host);
         }
     }
 
@@ -306,7 +306,7 @@ internal static class EarlyCrops
         Vector3 center = anchor.transform.position;
         if (Heightmap.FindHeightmap(center)?.GetBiome(center) != design.Home)
             yield break;
-        int terrain = LayerMask.GetMask("piece", "piece_nonsolid", "static_solid", "Default_small");
+        int blockers = LayerMask.GetMask("piece", "piece_nonsolid", "static_solid", "Default_small");
         for (int attempt = 0; attempt < 8; attempt++)
         {
             // The start angle is pattern&255 degrees, and each attempt turns a further 45°, so
@@ -317,7 +317,7 @@ internal static class EarlyCrops
                     out Heightmap heightmap) ||
                 heightmap.GetBiome(point) != design.Home || heightmap.IsCultivated(point) ||
                 !FarmWagons.Access(point, 0f) ||
-                Physics.CheckSphere(point + Vector3.up * 0.48f, 0.6f, terrain,
+                Physics.CheckSphere(point + Vector3.up * 0.48f, 0.6f, blockers,
                     QueryTriggerInteraction.Collide))
                 continue;
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace Solrenia.AlriRio;
@@ -20,9 +21,9 @@ internal static class StonePotArt {
         // 18 facets make 20 degree steps. side % facets maps side 18 back to 0, so the last strip
         // closes on the first.
         const int facets = 18;
-        System.Collections.Generic.List<Vector3> vertices = new System.Collections.Generic.List<Vector3>();
-        System.Collections.Generic.List<Vector2> uv = new System.Collections.Generic.List<Vector2>();
-        System.Collections.Generic.List<int> faces = new System.Collections.Generic.List<int>();
+        List<Vector3> vertices = new List<Vector3>();
+        List<Vector2> uv = new List<Vector2>();
+        List<int> faces = new List<int>();
         void AddPoint(int side, int band, int edge = 0) {
             (float radius, float height) point = profile[band];
             // The sine arguments use the angle in degrees, and both AddPoint and Direction use
@@ -74,7 +75,7 @@ internal static class StonePotArt {
         mesh.SetVertices(vertices); mesh.SetUVs(0, uv); mesh.SetTriangles(faces, 0);
         mesh.RecalculateNormals(); mesh.RecalculateTangents();
         art.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
-        Renderer renderer = art.gameObject.AddComponent<MeshRenderer>(); renderer.sharedMaterial = stone.material;
+        art.gameObject.AddComponent<MeshRenderer>().sharedMaterial = stone.material;
         // Three raised feet under the base, then two lugs on each side below the rim.
         var model = new WagonModel(db, art);
         for (int foot = 0; foot < 3; foot++) {
