@@ -103,11 +103,11 @@ internal static class SurtlingTools
     private static void Register(ObjectDB __instance)
     {
         GameObject bow = __instance.GetItemPrefab("CrossbowArbalest");
-        GameObject forge = __instance.GetItemPrefab("Hammer");
+        GameObject hammer = __instance.GetItemPrefab("Hammer");
         // When either stock prefab is absent, nothing is registered on this call. A later hook
         // tries again.
-        if (bow == null || forge == null) return;
-        List<GameObject> pieces = forge.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
+        if (bow == null || hammer == null) return;
+        List<GameObject> pieces = hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
         foreach (Tool spec in Tools)
         {
             // Register runs from three hooks, so each prefab is built once and reused. The
@@ -139,7 +139,7 @@ internal static class SurtlingTools
 
     private static GameObject BuildTool(ObjectDB db, GameObject stock, Tool tool)
     {
-        GameObject ghost = ItemRegistration.CloneItem(stock, tool.Id, out ItemDrop.ItemData.SharedData shared);
+        GameObject clone = ItemRegistration.CloneItem(stock, tool.Id, out ItemDrop.ItemData.SharedData shared);
         shared.m_name = tool.Name;
         shared.m_description = $"Wear a Surtling Engine Pack filled with Coal, then hold primary attack to harvest {tool.Target}. " +
             $"One Coal powers {PulsesPerCoal} work pulses. Harvests go into your engine pack first.";
@@ -156,7 +156,7 @@ internal static class SurtlingTools
         shared.m_secondaryAttack = new Attack();
         shared.m_skillType = tool.Id == Chainsaw ? Skills.SkillType.WoodCutting : Skills.SkillType.Pickaxes;
         // The crossbow's loading state does not apply to the tools.
-        Transform pose = ghost.transform.Find("attach");
+        Transform pose = clone.transform.Find("attach");
         pose.GetComponent<WeaponLoadState>().enabled = false;
         // Hide the crossbow model and build the tool's frame and rotor in its place.
         foreach (Transform child in pose) child.gameObject.SetActive(false);
@@ -170,7 +170,7 @@ internal static class SurtlingTools
             : new Vector3(0f, 0.044f, 0.217f);
         frame.AddComponent<SurtlingMotor>()
             .Configure(rotor.transform, chain ? Vector3.right : Vector3.forward, tool.Hash);
-        return ghost;
+        return clone;
     }
 
     // A Cart clone with its own name, icon, cost and cargo size.
@@ -184,9 +184,9 @@ internal static class SurtlingTools
             holder.gameObject.SetActive(false);
             UnityEngine.Object.DontDestroyOnLoad(holder.gameObject);
         }
-        GameObject ghost = UnityEngine.Object.Instantiate(stock, holder, false);
-        ghost.name = Hauler;
-        Piece piece = ghost.GetComponent<Piece>();
+        GameObject clone = UnityEngine.Object.Instantiate(stock, holder, false);
+        clone.name = Hauler;
+        Piece piece = clone.GetComponent<Piece>();
         piece.m_name = "Surtling Hauler";
         piece.m_description = "An old furnace-topped cargo cart. Harvesting tools now send materials to the Surtling Engine Pack.";
         piece.m_icon = Files.PrefabIcon(host, Hauler, piece.m_icon);
@@ -201,7 +201,7 @@ internal static class SurtlingTools
             m_recover = true
         })];
 
-        Vagon vehicle = ghost.GetComponent<Vagon>();
+        Vagon vehicle = clone.GetComponent<Vagon>();
         vehicle.m_name = piece.m_name;
         TowBalance.BalanceStockChassis(vehicle);
         vehicle.m_itemWeightMassFactor = 0.08f;
@@ -209,7 +209,7 @@ internal static class SurtlingTools
         vehicle.m_container.m_width = 8;
         vehicle.m_container.m_height = 4;
         HaulerArt.Build(db, vehicle);
-        return ghost;
+        return clone;
     }
 
     private static Tool EquippedTool(ItemDrop.ItemData item)
@@ -395,14 +395,14 @@ public sealed class SurtlingMotor : MonoBehaviour
         ZDO work = player.IsValid() ? player.GetZDO() : null;
         // The motor hash must match, and the tool must be in one of the character's hands. This
         // keeps a tool that is carried but not wielded from spinning.
-        bool attached = work != null && work.GetInt(SurtlingTools.MotorKey) == toolHash
+        bool spinning = work != null && work.GetInt(SurtlingTools.MotorKey) == toolHash
             && (work.GetInt(ZDOVars.s_rightItem) == toolHash || work.GetInt(ZDOVars.s_leftItem) == toolHash);
         // The sound starts only on the off-to-on edge, not on every frame.
-        if (attached && !running && sound != null) sound.Play();
-        running = attached;
+        if (spinning && !running && sound != null) sound.Play();
+        running = spinning;
 
         // Ease the rotor speed up and down instead of snapping it.
-        rpm = Mathf.MoveTowards(rpm, attached ? 460f : 0f, Time.deltaTime * 1600f);
+        rpm = Mathf.MoveTowards(rpm, spinning ? 460f : 0f, Time.deltaTime * 1600f);
         // A stopped rotor keeps its last angle rather than snapping back to rest.
         if (rpm <= 0f) return;
         // rpm × 6 gives degrees per second, so 460 rpm is 2760° per second.
